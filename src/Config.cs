@@ -76,10 +76,8 @@ namespace LansaLin
         {
             Language = System.Threading.Thread.CurrentThread.CurrentUICulture.ToString();
             configFileName = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            // MakePath is called for a "Config" subfolder, but the return value is not used. The
-            // file name is appended straight onto the documents path string.
-            Utils.MakePath(configFileName, "Config", '/');
-            configFileName += "config.xml";
+            configFileName = Utils.MakePath(configFileName, "Config", '/') + "config.xml";
+            vodUrl = Utils.MakePath(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "VOD", '/');
 
             AppDataPath = DataPath = AppPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 

@@ -382,9 +382,11 @@ namespace LansaLin {
 			NOTICE					= 4 << 24,
 			INFO					= 3 << 24,
 			DEBUG					= 2 << 24,
+			DEBUG_AND_CONSOLE		= 2 << 24,
 
 			NO_FILE					= 1 << 24,
 			DO_NOT_CONSOLE_WRITE	= 1 << 0,
+			START					= 1 << 1,
 		}
 
 		private const LEVEL					DEFAULT_LOG_LEVEL = LEVEL.INFO;

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using LansaLin.Util;
 using System.Drawing.Imaging;
 
 namespace LansaLin

@@ -15,6 +15,7 @@ using static Android.Widget.AdapterView;
 using static Android.Widget.ProgressBar;
 using static Android.Widget.TabHost;
 using static Android.Widget.TextView;
+using Activity = Android.App.Activity;
 
 namespace LansaLin
 {
@@ -106,7 +107,7 @@ namespace LansaLin
                 catch
                 {
                     // Any missing or non-numeric launch argument becomes WRONG_EXECUTE_ARGUMENT.
-                    throw new LansaLinException(LANSALIN_ERROR_CODE.WRONG_EXECUTE_ARGUMENT);
+                    throw new LiveSamException(LIVE_SAM_ERROR_CODE.WRONG_EXECUTE_ARGUMENT);
                 }
                 // Set just before the check below, so the rent login branch is always taken.
                 Config.RentMode = true;
@@ -141,7 +142,7 @@ namespace LansaLin
         /// Waits 500 ms, logs in again through the front end, and reconnects the existing client.
         /// Any failure, or a user-initiated close, ends the app with errorCode.
         /// </summary>
-        private void ReLogin(LANSALIN_ERROR_CODE errorCode)
+        private void ReLogin(LIVE_SAM_ERROR_CODE errorCode)
         {
             if (Config.UserClosing)
             {
@@ -317,10 +318,10 @@ namespace LansaLin
                     case CHAT_OUTPUT_CODE.DISCONNECT:
                         // A disconnect message carries its error code in msg and starts a relogin
                         // instead of exiting.
-                        ReLogin((LANSALIN_ERROR_CODE)c.msg);
+                        ReLogin((LIVE_SAM_ERROR_CODE)c.msg);
                         break;
                     case CHAT_OUTPUT_CODE.EXIT:
-                        AppExit((LANSALIN_ERROR_CODE)c.msg);
+                        AppExit((LIVE_SAM_ERROR_CODE)c.msg);
                         return;
                     default:
                         onChatMessgae(c);
@@ -372,11 +373,11 @@ namespace LansaLin
         }
 
         // 강의 종료조건 발생시 (연결끊김, 강제퇴장 등) handling
-        private void AppExit(LANSALIN_ERROR_CODE ErrorCode)
+        private void AppExit(LIVE_SAM_ERROR_CODE ErrorCode)
         {
             // LOGOUT_NO_MSG and code 0 close the app without a toast. Any other code shows one
             // fixed message, not the code's own text.
-            if (ErrorCode == LANSALIN_ERROR_CODE.LOGOUT_NO_MSG || ErrorCode == 0)
+            if (ErrorCode == LIVE_SAM_ERROR_CODE.LOGOUT_NO_MSG || ErrorCode == 0)
                 _AppExit(string.Empty);
             else
                 _AppExit((ErrorCode.Enum2String()));
@@ -403,7 +404,7 @@ namespace LansaLin
             {
                 
                 myLastIsReady = true;
-                onTitleNLecturer(ClientVar.myClient.TeacherAlias, ClientVar.myClient.LectureTitle);
+                onTitleNLecturer(ClientVar.myClient.LectureTitle, ClientVar.myClient.TeacherAlias);
             }
 
             // The timing covers the whole tick's work, which feeds the low-power decision.

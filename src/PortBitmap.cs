@@ -108,9 +108,21 @@ namespace LansaLin
         public static PortBitmap FromPixelBuffer(int w, int h, PortPixelFormat ppf, byte[] data)
         {
             Bitmap bmp = NewBitmap(w, h, ppf);
-            Java.Nio.Buffer buf = ByteBuffer.Wrap(data);
             // Pixel data must match the bitmap config byte for byte: 2 bytes per pixel for Rgb565,
-            // 4 for every other format, including 24bpp.
+            // 4 (R, G, B, A) for Argb8888, so 24bpp B, G, R pixels are widened first.
+            if (ppf == PortPixelFormat.Format24bppRgb)
+            {
+                byte[] rgba = new byte[w * h * 4];
+                for (int i = 0; i < w * h; i++)
+                {
+                    rgba[i * 4] = data[i * 3 + 2];
+                    rgba[i * 4 + 1] = data[i * 3 + 1];
+                    rgba[i * 4 + 2] = data[i * 3];
+                    rgba[i * 4 + 3] = 255;
+                }
+                data = rgba;
+            }
+            Java.Nio.Buffer buf = ByteBuffer.Wrap(data);
             bmp.CopyPixelsFromBuffer(buf);
             return new PortBitmap(bmp);
         }

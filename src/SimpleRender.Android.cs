@@ -82,6 +82,21 @@ namespace LansaLin
         }
         public void DrawArrow(System.Drawing.Point pt1, System.Drawing.Point pt2, System.Drawing.Color color, int dotSize)
         {
+            DrawLine(pt1, pt2, color, dotSize);
+            System.Drawing.PointF[] poly = ArrowPoly(pt1, pt2, dotSize, 3);
+            Android.Graphics.Path head = new Android.Graphics.Path();
+            head.MoveTo(poly[0].X, poly[0].Y);
+            for (int i = 1; i < poly.Length; i++)
+            {
+                head.LineTo(poly[i].X, poly[i].Y);
+            }
+            head.Close();
+            Paint brush = CreateBrush(color);
+            {
+                this.myGraphics.DrawPath(head, brush);
+            }
+            brush.Dispose();
+            head.Dispose();
         }
         public static System.Drawing.PointF[] ArrowPoly(System.Drawing.PointF ArrowStart, System.Drawing.PointF ArrowEnd, int LineWidth, int ArrowMultiplier)
         {

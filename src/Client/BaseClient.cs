@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using LansaLin.ClientSession;
-using LansaLin.ServerSession;
 
 namespace LansaLin.Client
 {
@@ -127,9 +126,9 @@ namespace LansaLin.Client
             ClientRecv_UserLogin();
         }
         protected abstract void ClientRecv_UserLogin();
-        public abstract void ClientRecv_UserLoginFailed(LANSALIN_ERROR_CODE ErrorCode);
+        public abstract void ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE ErrorCode);
 
-        public void ClientRecv_ErrorCode(UInt32[] recipients, LANSALIN_ERROR_CODE ErrorCode)
+        public void ClientRecv_ErrorCode(UInt32[] recipients, LIVE_SAM_ERROR_CODE ErrorCode)
         {
             if (ErrorCode.IsLogout())
             {
@@ -140,9 +139,9 @@ namespace LansaLin.Client
                 ClientRecv_ErrorCodeNormal(ErrorCode);
             }
         }
-        protected abstract void ClientRecv_ErrorCodeNormal(LANSALIN_ERROR_CODE ErrorCode);
+        protected abstract void ClientRecv_ErrorCodeNormal(LIVE_SAM_ERROR_CODE ErrorCode);
 
-        protected abstract void ClientRecv_ErrorCodeLogout(LANSALIN_ERROR_CODE ErrorCode);
+        protected abstract void ClientRecv_ErrorCodeLogout(LIVE_SAM_ERROR_CODE ErrorCode);
 
         public abstract void ClientRecv_Chat(UInt32 UserKey, Int64 Ticks, byte[] BytesStr);
 

@@ -4,11 +4,10 @@ using System.Drawing;
 using System.IO;
 
 using LansaLin.Screen;
-using LiveSamLib;
 using System.Net;
 
-using PACKET = LiveSam.Protocol.PACKET;
-using GetBuffer = LiveSam.Protocol.GetBuffer;
+using PACKET = LansaLin.PACKET;
+using GetBuffer = LansaLin.GetBuffer;
 using FragLabs.Audio.Codecs;
 
 namespace LansaLin.Client
@@ -536,10 +535,12 @@ namespace LansaLin.Client
                     h264Decoders[CasterPos] = new FFmpeg.H264Decoder(25, ffmpegFrameSizes[CasterPos]);
                 }
 
-                Bitmap bmp = h264Decoders[CasterPos].DecodeImage(hashedBytes);
+                Android.Graphics.Bitmap bmp = h264Decoders[CasterPos].DecodeImage(hashedBytes);
 
                 lock (myVideoBitmap)
                 {
+                    if (bmp != null)
+                        myVideoBitmap[CasterPos] = PortBitmap.FromBitmap(bmp);
                 }
 
                 return PortBitmap.BitmapClone(myVideoBitmap[CasterPos], PortBitmap.PortPixelFormat.Format32bppArgb);
@@ -836,7 +837,7 @@ namespace LansaLin.Client
 
             if (myWhiteBoard == null)
             {
-                myWhiteBoard = new WhiteBoard(PortBitmap.FromBitmap(LiveSamCore.Instance().mouse_cursor)); //android
+                myWhiteBoard = new WhiteBoard(PortBitmap.FromBitmap(LansaLinCore.Instance().mouse_cursor)); //android
             }
 
             LinkedList<MouseBoardFlagStruct> wbq = null;

@@ -571,7 +571,7 @@ namespace LansaLin.ClientSession
                 }
                 catch (Exception)
                 {
-                    myClient.ClientRecv_UserLoginFailed(LANSALIN_ERROR_CODE.NOT_FOUND_VOD_FILE);
+                    myClient.ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE.NOT_FOUND_VOD_FILE);
                     return false;
                 }
             }
@@ -593,7 +593,7 @@ namespace LansaLin.ClientSession
                     var versionbeforeallow = myReader.ReadInt32();
                     if (!string.Equals(magic, "LANSALIN_VOD"))
                     {
-                        myClient.ClientRecv_UserLoginFailed(LANSALIN_ERROR_CODE.NOT_VOD_FILE); ;
+                        myClient.ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE.NOT_VOD_FILE); ;
                         return false;
                     }
                     // Version 4 sets a static flag that changes packet parsing for the whole
@@ -610,7 +610,7 @@ namespace LansaLin.ClientSession
                     else
                     {
                         // 다른 버전 = 4 이전 버전
-                        myClient.ClientRecv_UserLoginFailed(LANSALIN_ERROR_CODE.VOD_OLD_VERSION);
+                        myClient.ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE.VOD_OLD_VERSION);
                         return false;
                     }                                       
 
@@ -663,7 +663,7 @@ namespace LansaLin.ClientSession
                 (
                 UInt32.MaxValue - 1, "VOD재생", "VOD재생", 
                 USER_LEVEL_CODE.STUDENT,
-                UInt32.MaxValue - 1, TeacherAlias, LectureTitle
+                UInt32.MaxValue - 1, LectureTitle, TeacherAlias
                 );
             // 유저리스트도 추가해주고
             foreach (var kv in myUsers)

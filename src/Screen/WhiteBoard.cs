@@ -160,6 +160,16 @@ namespace LansaLin.Screen {
 			}
 		}
 		public void AddTextLine(string txt, string FontName, byte FontSize, System.Drawing.Color color, Point location) {
+			if(myWhiteBoard == null) {
+				myWhiteBoard = new LinkedList<WhiteBoardStruct>();
+			}
+			WhiteBoardStruct wbs = new WhiteBoardStruct();
+			wbs.DotSize = FontSize;
+			wbs.color = color;
+			wbs.txt = txt;
+			wbs.FontName = FontName;
+			wbs.location = location;
+			myWhiteBoard.AddLast(wbs);
 		}
 		public bool IsChanged {
 			get {

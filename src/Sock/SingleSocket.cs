@@ -67,7 +67,7 @@ namespace LansaLin.Sock
 				// 10061 is the connection-refused code; it is turned into CONNECT_FAILED.
 				if(e.ErrorCode == 10061) //"대상 컴퓨터에서 연결을 거부했으므로 연결할 수 없습니다.
 				{
-					throw new LansaLinException(LANSALIN_ERROR_CODE.CONNECT_FAILED);
+					throw new LiveSamException(LIVE_SAM_ERROR_CODE.CONNECT_FAILED);
 				}
 
 				// throw e resets the stack trace to this line.

@@ -19,7 +19,7 @@ namespace ValdeBex
               global::Android.Content.Intent.CategoryDefault,
               global::Android.Content.Intent.CategoryBrowsable
      },
-    DataScheme = "livesam", DataHost = "mediahost.example")]
+    DataScheme = "livesam", DataHost = "app.mediahost.example")]
 
     [IntentFilter(new[] { global::Android.Content.Intent.ActionView }, Categories = new[]
     {
@@ -28,7 +28,7 @@ namespace ValdeBex
                     },
                DataScheme = "file",
                DataHost = "*",
-               DataPathPattern = @".*\\.livesam",
+               DataPathPattern = @".*\\.lansalin",
                DataMimeType = "*/*")]
 
     public class SplashActivity : Activity
