@@ -23,6 +23,6 @@ static class Program
         }
         Application.Launch(typeof(ValdeBex.SplashActivity), intent);
         Looper.Loop(TimeSpan.FromSeconds(seconds));
-        Environment.Exit(0);
+        System.Environment.Exit(0);
     }
 }

@@ -6,6 +6,11 @@ namespace Android.Content
 {
     public abstract class Context : Java.Lang.Object
     {
+        static readonly Res.Resources myResources = new Res.Resources();
+
+        /// <summary>The app's resources; BitmapFactory.DecodeResource finds drawables through them.</summary>
+        public virtual Res.Resources Resources => myResources;
+
         /// <summary>Starts the intent's activity on the main looper; an intent with no activity type is only printed.</summary>
         public virtual void StartActivity(Intent intent)
         {

@@ -79,7 +79,7 @@ namespace Android.Views
             catch (Exception) { return; }
             foreach (var t in types)
             {
-                if (t == null || t.Name != "Resource") continue;
+                if (t == null || t.Name != "Resource" || t.Assembly == typeof(View).Assembly) continue;
                 var ids = t.GetNestedType("Id", BindingFlags.Public | BindingFlags.NonPublic);
                 if (ids == null) continue;
                 foreach (var f in ids.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
