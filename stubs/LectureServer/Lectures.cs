@@ -91,20 +91,23 @@ namespace LectureServer {
 		}
 
 		User LogIn(Peer peer, string loginId, string password) {
+			Login login;
 			lock(myLock) {
-				myLogins.TryGetValue(loginId, out Login login);
-				if(login == null || login.Password != password) {
-					Program.Log("lecture " + peer.myName + ": login refused for " + loginId);
-					var no = new PutBuffer();
-					no.PutEnum(CHAT_PACKET_HEADER_CODE.NO_HEADER);
-					no.PutEnum(CHAT_PACKET_CODE.USER_LOGIN);
-					no.PutStr16(loginId);
-					no.PutEnum(LIVE_SAM_ERROR_CODE.LOGIN_UNKNOWN_ERROR);
-					no.PutEnum(CHAT_PACKET_CODE.END);
-					peer.SendAndClose(no.ToByteArray(TOKEN_ID.CHAT));
-					return null;
-				}
+				myLogins.TryGetValue(loginId, out login);
+			}
+			if(login == null || login.Password != password) {
+				Program.Log("lecture " + peer.myName + ": login refused for " + loginId);
+				var no = new PutBuffer();
+				no.PutEnum(CHAT_PACKET_HEADER_CODE.NO_HEADER);
+				no.PutEnum(CHAT_PACKET_CODE.USER_LOGIN);
+				no.PutStr16(loginId);
+				no.PutEnum(LIVE_SAM_ERROR_CODE.LOGIN_UNKNOWN_ERROR);
+				no.PutEnum(CHAT_PACKET_CODE.END);
+				peer.SendAndClose(no.ToByteArray(TOKEN_ID.CHAT));
+				return null;
+			}
 
+			lock(myLock) {
 				// The same login id logging in again (a reconnect) takes over its user and key.
 				var old = myUsers.Find(u => u.Login.LoginId == loginId);
 				var me = new User();
