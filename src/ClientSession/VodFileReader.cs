@@ -228,9 +228,10 @@ namespace LansaLin.ClientSession
             {
                 for (; ; )
                 {
-                    // Reaching the exact end of the stream means the whole recording has been
-                    // replayed; a partly downloaded file also stops here until more bytes arrive.
-                    if (myReader.BaseStream.Position == myReader.BaseStream.Length)
+                    // Reaching the exact end of the stream with no packet held means the whole
+                    // recording has been replayed; a partly downloaded file also stops here until
+                    // more bytes arrive.
+                    if (myLastPacketTime == Int32.MinValue && myReader.BaseStream.Position == myReader.BaseStream.Length)
                     {
                         // 파일 재생 - 마쳤음
                         return true;

@@ -27,6 +27,7 @@ namespace ValdeBex
         SeekBar myVodProgress;
         TextView myVodTime;
         Button myVodSpeed;
+        float myVodSpeedValue = 1;
         System.Timers.Timer myTimer;
 
         protected override void OnCreate(Bundle bundle)
@@ -108,9 +109,9 @@ namespace ValdeBex
 
         void VodSpeed_Click(object sender, EventArgs e)
         {
-            float speed = ClientVar.myClient.VodPlaySpeed >= 2 ? 1 : ClientVar.myClient.VodPlaySpeed + 0.5f;
-            ClientVar.myClient.VodPlaySpeed = speed;
-            myVodSpeed.Text = "x" + speed;
+            myVodSpeedValue = myVodSpeedValue >= 2 ? 1 : myVodSpeedValue + 0.5f;
+            ClientVar.myClient.VodPlaySpeed = myVodSpeedValue;
+            myVodSpeed.Text = "x" + myVodSpeedValue;
         }
 
         protected override void OnDestroy()

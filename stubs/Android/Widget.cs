@@ -59,9 +59,24 @@ namespace Android.Widget
     {
         public ImageView(Context context) : base(context) { }
 
-        /// <summary>Prints the size and, when ANDROID_SCREEN_DIR is set, writes the bitmap there as &lt;viewname&gt;.png.</summary>
+        int? myShown;
+
+        /// <summary>
+        /// When the picture differs from the one shown, prints its size and, when ANDROID_SCREEN_DIR is set,
+        /// writes it there as &lt;viewname&gt;.png.
+        /// </summary>
         public virtual void SetImageBitmap(Graphics.Bitmap bm)
         {
+            var hash = new HashCode();
+            if (bm != null)
+            {
+                hash.Add(bm.Width);
+                hash.AddBytes(bm.mySK.GetPixelSpan());
+            }
+            int shown = hash.ToHashCode();
+            if (myShown == shown)
+                return;
+            myShown = shown;
             string name = Name;
             Console.WriteLine(bm == null ? name + ": image cleared" : name + ": image " + bm.Width + "x" + bm.Height);
             string dir = System.Environment.GetEnvironmentVariable("ANDROID_SCREEN_DIR");

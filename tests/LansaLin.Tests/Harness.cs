@@ -93,6 +93,26 @@ namespace LansaLin.Tests
             return SkiaSharp.SKBitmap.Decode(File.ReadAllBytes(Path.Combine(Dir, "screen", view + ".png")));
         }
 
+        /// <summary>Waits until the picture that the view last showed has a pixel that passes the check.</summary>
+        public static void WaitForPixel(string view, int x, int y, Func<SkiaSharp.SKColor, bool> check, int ms = 10000)
+        {
+            var watch = Stopwatch.StartNew();
+            SkiaSharp.SKColor c = default;
+            while (watch.ElapsedMilliseconds < ms)
+            {
+                try
+                {
+                    c = Image(view).GetPixel(x, y);
+                    if (check(c))
+                        return;
+                }
+                catch (IOException) { }
+                catch (NullReferenceException) { }
+                Thread.Sleep(50);
+            }
+            Assert.Fail(view + " at " + x + "," + y + " is " + c);
+        }
+
         /// <summary>Closes the lecture screen as the user does, if it is still open.</summary>
         public static void Close()
         {
