@@ -42,6 +42,8 @@ namespace Android.App
         /// <summary>Posts the start of the first activity with this intent; Looper.Loop then runs it.</summary>
         public static void Launch(Type activityType, Intent intent)
         {
+            // An app's documents folder always exists on Android; here it is ~/Documents.
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Documents"));
             ActivityThread.Start(activityType, intent);
         }
     }

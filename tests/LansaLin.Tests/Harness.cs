@@ -37,6 +37,7 @@ namespace LansaLin.Tests
             System.Environment.SetEnvironmentVariable("ANDROID_SCREEN_DIR", Path.Combine(Dir, "screen"));
             System.Environment.SetEnvironmentVariable("ANDROID_AUDIO_FILE", Path.Combine(Dir, "audio.pcm"));
             Directory.CreateDirectory(Path.Combine(Dir, "screen"));
+            Directory.CreateDirectory(Path.Combine(Dir, "home", "Documents"));
             Console.SetOut(new ScreenWriter());
         }
 

@@ -88,6 +88,11 @@ namespace LansaLin.Tests
                 App.WaitFor("title_text: Math 101");
                 App.WaitFor("cam_image: image 80x60");
                 Assert.Equal(File.ReadAllBytes(myFile), File.ReadAllBytes(local));
+                App.Close();
+
+                App.Launch("livesam://app.mediahost.example/?file=http://127.0.0.1:" + servers.Web + "/missing.lansalin");
+                App.WaitFor("Toast: ");
+                App.WaitFor("Activity finished: MainActivity");
             }
         }
 
