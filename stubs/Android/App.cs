@@ -43,7 +43,7 @@ namespace Android.App
         public static void Launch(Type activityType, Intent intent)
         {
             // An app's documents folder always exists on Android; here it is ~/Documents.
-            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Documents"));
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments, System.Environment.SpecialFolderOption.Create);
             ActivityThread.Start(activityType, intent);
         }
     }

@@ -83,12 +83,12 @@ namespace Android.Widget
             if (string.IsNullOrEmpty(dir))
                 return;
             string file = Path.Combine(dir, name + ".png");
+            Directory.CreateDirectory(dir);
             if (bm == null)
             {
                 File.Delete(file);
                 return;
             }
-            Directory.CreateDirectory(dir);
             string temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
             using (var stream = File.Create(temp))
                 bm.Compress(Graphics.Bitmap.CompressFormat.Png, 100, stream);

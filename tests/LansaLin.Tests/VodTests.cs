@@ -99,15 +99,16 @@ namespace LansaLin.Tests
         [Fact]
         public void NoRecording_OldVersionOrMissingFile_EndTheLecture()
         {
-            File.WriteAllText(myFile, string.Concat(Enumerable.Repeat("this is no recording. ", 20)));
-            App.Launch("file://" + myFile);
+            string broken = Path.Combine(App.Dir, "broken.lansalin");
+            File.WriteAllText(broken, string.Concat(Enumerable.Repeat("this is no recording. ", 20)));
+            App.Launch("file://" + broken);
             App.WaitFor("Toast: ");
             App.WaitFor("Activity finished: MainActivity");
 
             var vod = new VodFile();
             vod.Add(0, VodFile.VodChat(PACKET.VOD_CHAT_CODE.CHAT, buf => { buf.Put32(1u); buf.Put64(0); buf.PutStr16("old"); }));
-            vod.Write(myFile, "Math 101", "Lee", 3);
-            App.Launch("file://" + myFile);
+            vod.Write(broken, "Math 101", "Lee", 3);
+            App.Launch("file://" + broken);
             App.WaitFor("Toast: ");
             App.WaitFor("Activity finished: MainActivity");
 
