@@ -45,8 +45,6 @@ namespace LansaLin
     internal class ClientUserStruct
     {
         public readonly uint UserKey;
-        public readonly string UserLoginId;
-        public readonly string UserNickName;
         public readonly string UserAlias;
         public USER_LEVEL_CODE UserLevel;
         public DateTime LoginTime;
@@ -58,8 +56,6 @@ namespace LansaLin
         public ClientUserStruct(uint UserKey, string UserLoginId, string UserNickName)
         {
             this.UserKey = UserKey;
-            this.UserLoginId = UserLoginId;
-            this.UserNickName = UserNickName;
             UserAlias = COMMON_COMPILE_CONST.GetAlias(UserLoginId, UserNickName);
             UserLevel = USER_LEVEL_CODE.GUEST;
         }
