@@ -43,8 +43,6 @@ namespace Android.Net
             }
         }
 
-        public virtual bool IsHierarchical => !IsOpaque;
-
         /// <summary>userinfo@host:port as in the string, or null when no "//" follows the scheme.</summary>
         public virtual string EncodedAuthority
         {
@@ -161,25 +159,15 @@ namespace Android.Net
                     builder.Append(c);
                     continue;
                 }
-                byte value = 0;
-                for (int j = 0; j < 2; j++)
+                int hi = i < s.Length ? HexValue(s[i++]) : -1;
+                int lo = hi >= 0 && i < s.Length ? HexValue(s[i++]) : -1;
+                if (lo < 0)
                 {
-                    if (i >= s.Length)
-                    {
-                        Flush(builder, bytes, ref count);
-                        builder.Append('\uFFFD');
-                        return builder.ToString();
-                    }
-                    int digit = HexValue(s[i++]);
-                    if (digit < 0)
-                    {
-                        Flush(builder, bytes, ref count);
-                        builder.Append('\uFFFD');
-                        break;
-                    }
-                    value = (byte)(value * 16 + digit);
+                    Flush(builder, bytes, ref count);
+                    builder.Append('\uFFFD');
+                    continue;
                 }
-                bytes[count++] = value;
+                bytes[count++] = (byte)(hi * 16 + lo);
             }
             Flush(builder, bytes, ref count);
             return builder.ToString();
