@@ -78,21 +78,22 @@ namespace Android.Widget
                 return;
             myShown = shown;
             string name = Name;
-            Console.WriteLine(bm == null ? name + ": image cleared" : name + ": image " + bm.Width + "x" + bm.Height);
             string dir = System.Environment.GetEnvironmentVariable("ANDROID_SCREEN_DIR");
-            if (string.IsNullOrEmpty(dir))
-                return;
-            string file = Path.Combine(dir, name + ".png");
-            Directory.CreateDirectory(dir);
-            if (bm == null)
+            if (!string.IsNullOrEmpty(dir))
             {
-                File.Delete(file);
-                return;
+                string file = Path.Combine(dir, name + ".png");
+                Directory.CreateDirectory(dir);
+                if (bm == null)
+                    File.Delete(file);
+                else
+                {
+                    string temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                    using (var stream = File.Create(temp))
+                        bm.Compress(Graphics.Bitmap.CompressFormat.Png, 100, stream);
+                    File.Move(temp, file, true);
+                }
             }
-            string temp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            using (var stream = File.Create(temp))
-                bm.Compress(Graphics.Bitmap.CompressFormat.Png, 100, stream);
-            File.Move(temp, file, true);
+            Console.WriteLine(bm == null ? name + ": image cleared" : name + ": image " + bm.Width + "x" + bm.Height);
         }
     }
 
