@@ -81,7 +81,7 @@ namespace LansaLin
         public static PortBitmap FromStream(MemoryStream ms)
         {
             byte[] data = ms.ToArray();
-            BitmapFactory.Options options = new BitmapFactory.Options();
+            BitmapFactory.Options options = new BitmapFactory.Options { InMutable = true };
             Bitmap bmp = BitmapFactory.DecodeByteArray(data, 0, data.Length, options);
             return new PortBitmap(bmp);
         }

@@ -26,6 +26,7 @@ namespace Android.Graphics
         public enum CompressFormat { Png, Jpeg }
 
         internal readonly SKBitmap mySK;
+        internal bool myImmutable;
 
         internal Bitmap(SKBitmap sk) { mySK = sk; }
 
@@ -80,6 +81,7 @@ namespace Android.Graphics
     {
         public class Options : Java.Lang.Object
         {
+            public bool InMutable { get; set; }
         }
 
         /// <summary>Decodes a drawable that the app packs as an embedded Resources/drawable/NAME.png.</summary>
@@ -97,7 +99,7 @@ namespace Android.Graphics
             }
         }
 
-        /// <summary>Decodes an encoded image (JPEG, PNG, ...) into an Argb8888 bitmap; null when the bytes are no image.</summary>
+        /// <summary>Decodes an encoded image (JPEG, PNG, ...) into an Argb8888 bitmap, immutable unless opts.InMutable; null when the bytes are no image.</summary>
         public static Bitmap DecodeByteArray(byte[] data, int offset, int length, Options opts)
         {
             using (var decoded = SKBitmap.Decode(new ReadOnlySpan<byte>(data, offset, length)))
@@ -106,7 +108,7 @@ namespace Android.Graphics
                 var sk = new SKBitmap(new SKImageInfo(decoded.Width, decoded.Height, SKColorType.Rgba8888, SKAlphaType.Premul));
                 if (!decoded.CopyTo(sk, SKColorType.Rgba8888))
                     using (var c = new SKCanvas(sk)) c.DrawBitmap(decoded, 0, 0);
-                return new Bitmap(sk);
+                return new Bitmap(sk) { myImmutable = opts == null || !opts.InMutable };
             }
         }
     }
@@ -182,7 +184,12 @@ namespace Android.Graphics
     {
         readonly SKCanvas mySK;
 
-        public Canvas(Bitmap bitmap) { mySK = new SKCanvas(bitmap.mySK); }
+        public Canvas(Bitmap bitmap)
+        {
+            if (bitmap.myImmutable)
+                throw new Java.Lang.IllegalStateException("Immutable bitmap passed to Canvas constructor");
+            mySK = new SKCanvas(bitmap.mySK);
+        }
 
         public void DrawColor(Color color) { mySK.DrawColor(color.ToSK(), SKBlendMode.SrcOver); mySK.Flush(); }
         public void DrawColor(Color color, PorterDuff.Mode mode) { mySK.DrawColor(color.ToSK(), PorterDuff.ToSK(mode)); mySK.Flush(); }

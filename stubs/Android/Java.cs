@@ -21,6 +21,11 @@ namespace Java.Lang
     {
         public IllegalArgumentException(string message) : base(message) { }
     }
+
+    public class IllegalStateException : RuntimeException
+    {
+        public IllegalStateException(string message) : base(message) { }
+    }
 }
 
 namespace Java.Nio
