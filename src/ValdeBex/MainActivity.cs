@@ -47,7 +47,11 @@ namespace ValdeBex
             myVodProgress = FindViewById<SeekBar>(Resource.Id.vod_progress);
             myVodProgress.StopTrackingTouch += (s, e) => LansaLinCore.Instance().VodProgressMove(myVodProgress.Progress);
             myVodTime = FindViewById<TextView>(Resource.Id.vod_time);
-            FindViewById<Button>(Resource.Id.vod_pause).Click += (s, e) => ClientVar.myClient.VodPlayPause = !ClientVar.myClient.VodPlayPause;
+            FindViewById<Button>(Resource.Id.vod_pause).Click += (s, e) =>
+            {
+                if (ClientVar.myClient != null && ClientVar.myClient.IsReady)
+                    ClientVar.myClient.VodPlayPause = !ClientVar.myClient.VodPlayPause;
+            };
             myVodSpeed = FindViewById<Button>(Resource.Id.vod_speed);
             myVodSpeed.Click += VodSpeed_Click;
 

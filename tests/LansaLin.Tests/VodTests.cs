@@ -76,6 +76,20 @@ namespace LansaLin.Tests
         }
 
         [Fact]
+        public void PauseBeforeTheHeaderIsRead_ChangesNothing()
+        {
+            // The reader keeps waiting for the rest of a header, as it does for a download.
+            MakeLecture();
+            string slow = Path.Combine(App.Dir, "slow.lansalin");
+            File.WriteAllBytes(slow, File.ReadAllBytes(myFile).Take(6).ToArray());
+            App.Launch("file://" + slow);
+            App.WaitFor("Activity finished: SplashActivity");
+            App.View<Android.Widget.Button>(Resource.Id.vod_pause).PerformClick();
+            System.Threading.Thread.Sleep(300);
+            Assert.DoesNotContain("Activity finished: MainActivity", App.Screen);
+        }
+
+        [Fact]
         public void WebAddress_IsDownloadedWhileItPlays()
         {
             MakeLecture();
