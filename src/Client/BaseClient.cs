@@ -169,7 +169,7 @@ namespace LansaLin.Client
             var user = FindUser(UserKey);
             if (user == null)
             {
-                user = NewUser(UserKey, UserLoginId, UserNickName);
+                user = NewUser(UserKey, UserLoginId, UserNickName) ?? FindUser(UserKey);
             }
             user.UserLevel = UserLevel;
             user.LoginTime = LoginTime;
@@ -188,7 +188,7 @@ namespace LansaLin.Client
             var user = FindUser(UserKey);
             if (user == null)
             {
-                user = NewUser(UserKey, UserLoginId, UserLoginId);
+                user = NewUser(UserKey, UserLoginId, UserLoginId) ?? FindUser(UserKey);
             }
             user.UserLevel = UserLevel;
             // Recorded login times are replaced by now.

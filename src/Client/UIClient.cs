@@ -344,7 +344,9 @@ namespace LansaLin.Client
                 case PACKET.VIDEO_DATA_CODE.JPG:
                     {
                         MemoryStream ms = new MemoryStream(video, offset, video.Length - offset);
+                        PortBitmap old = myVideoBitmap[CasterPos];
                         myVideoBitmap[CasterPos] = PortBitmap.FromStream(ms);
+                        Utils.SafeDispose(ref old);
                         bmp = PortBitmap.BitmapClone(myVideoBitmap[CasterPos], PortBitmap.PortPixelFormat.Format32bppArgb);
                     }
                     break;
@@ -474,6 +476,7 @@ namespace LansaLin.Client
                         PortBitmap rawTotalBmp = PortBitmap.FromStream(totalMs);
                         Point pt = VIDEO_CONST.IndexToPoint(nSplit);
                         PortBitmap.BitmapCopyTo(rawTotalBmp, myVideoBitmap[CasterPos], pt.X, pt.Y);
+                        rawTotalBmp.Dispose();
                     }
 
 
@@ -540,7 +543,10 @@ namespace LansaLin.Client
                 lock (myVideoBitmap)
                 {
                     if (bmp != null)
+                    {
+                        Utils.SafeDispose(ref myVideoBitmap[CasterPos]);
                         myVideoBitmap[CasterPos] = PortBitmap.FromBitmap(bmp);
+                    }
                 }
 
                 return PortBitmap.BitmapClone(myVideoBitmap[CasterPos], PortBitmap.PortPixelFormat.Format32bppArgb);

@@ -469,14 +469,17 @@ namespace LansaLin.ClientSession {
 		}
 		public override bool VodPlayPause {
 			get {
-				// Paused means the playback stopwatch is not running.
-				return !myPlayBackTimeStopWatch.IsRunning;
+				// Paused means the playback stopwatch is not running; before playback starts
+				// there is no stopwatch and nothing is paused.
+				return myPlayBackTimeStopWatch != null && !myPlayBackTimeStopWatch.IsRunning;
 			}
 			set {
-				if(VodPlayPause)
-					myPlayBackTimeStopWatch.Start();
-				else
+				if(myPlayBackTimeStopWatch == null)
+					return;
+				if(value)
 					myPlayBackTimeStopWatch.Stop();
+				else
+					myPlayBackTimeStopWatch.Start();
 			}
 		}
 		private void ThreadFunc() {
@@ -537,12 +540,16 @@ namespace LansaLin.ClientSession {
 			}
 		}
 		/// <summary>
-		/// Restarting the stopwatch makes the elapsed time count from the new offset.
+		/// Restarting the stopwatch makes the elapsed time count from the new offset; a paused one
+		/// stays paused.
 		/// </summary>
 		private void SetPlayTimeOffset(int offset) {
 			myPlayBackTimeOffset = offset;
 			myPlayBackTime = offset;
-			myPlayBackTimeStopWatch = System.Diagnostics.Stopwatch.StartNew();
+			if(VodPlayPause)
+				myPlayBackTimeStopWatch.Reset();
+			else
+				myPlayBackTimeStopWatch.Restart();
 		}
 
         public static string GetVODPath()

@@ -97,6 +97,10 @@ namespace LansaLin.ClientSession
                     // in a shortened form before the full buffered video.
                     var value = mySavedVideos.First().Value;
                     var bytes_old = value.First();
+                    if (LansaLinPacket.VOD_VSERION == 4)
+                    {
+                        bytes_old = bytes_old.Take(11).Concat(BitConverter.GetBytes((Int64)0)).Concat(bytes_old.Skip(11)).ToArray();
+                    }
 
                     // CASTER POS
                     Int32 CasterPos = 0;
@@ -538,9 +542,7 @@ namespace LansaLin.ClientSession
             {
                 try
                 {
-                    // Substring throws for names shorter than 7 characters; the catch below
-                    // reports that as a missing file.
-                    if (StringLib.StrEqualsNoCase(myFileName.Substring(0, "HTTP://".Length), "HTTP://"))
+                    if (StringLib.StrEqualsLeft(myFileName, "HTTP://", true))
                     {
                         var directory = VodClientSession.GetVODPath();
                         var filename = Path.GetFileName(myFileName);
@@ -597,8 +599,7 @@ namespace LansaLin.ClientSession
                         myClient.ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE.NOT_VOD_FILE); ;
                         return false;
                     }
-                    // Version 4 sets a static flag that changes packet parsing for the whole
-                    // process.
+                    // Each file sets the static version that the packets it sends are adjusted to.
                     if (versionbeforeallow == 4)
                     {
                         // 이전 버전 4
@@ -607,6 +608,7 @@ namespace LansaLin.ClientSession
                     else if (versionbeforeallow == 5)
                     {
                         // 최신 버전 5
+                        LansaLinPacket.VOD_VSERION = 5;
                     }
                     else
                     {
@@ -650,6 +652,12 @@ namespace LansaLin.ClientSession
                 }
                 catch (EndOfStreamException)
                 {
+                    // Only a download still coming in can hold more of the header later.
+                    if (myUrlDownload == null)
+                    {
+                        myClient.ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE.NOT_VOD_FILE);
+                        return false;
+                    }
                     Thread.Sleep(250);
                 }
                 catch

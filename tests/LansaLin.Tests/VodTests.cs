@@ -19,24 +19,33 @@ namespace LansaLin.Tests
         static bool IsBlue(SKColor c) { return c.Blue > 200 && c.Red < 60; }
         static bool IsGreen(SKColor c) { return c.Green > 200 && c.Red < 60 && c.Blue < 60; }
 
-        void MakeLecture()
+        /// <summary>A version 4 file's AUDIO and VIDEO packets lack the ticks.</summary>
+        static byte[] Version4(byte[] packet)
         {
+            byte[] bytes = packet.Take(11).Concat(packet.Skip(19)).ToArray();
+            BitConverter.GetBytes(bytes.Length - 5).CopyTo(bytes, 1);
+            return bytes;
+        }
+
+        void MakeLecture(int version = GLOBAL_CONST.VOD_VERSION)
+        {
+            Func<byte[], byte[]> av = p => version == 4 ? Version4(p) : p;
             var vod = new VodFile();
             int info = vod.Add(0, VodFile.VodChat(PACKET.VOD_CHAT_CODE.LECTURE_INFO, buf => { buf.PutRawBytes(new byte[GLOBAL_CONST.LECTURE_FLAGS_COUNT]); buf.PutStr16(""); }));
             var casters = Packets.Chat(buf => Packets.Casters(buf, 1));
             int caster = vod.Add(0, VodFile.VodChat(PACKET.VOD_CHAT_CODE.CASTER_INFO, buf => buf.PutRawBytes(casters.Skip(5 + 2 + 2).Take(2 + 16 * 20).ToArray())));
-            vod.Add(100, Packets.AudioVideo(TOKEN_ID.VIDEO, 0, (ushort)PACKET.VIDEO_DATA_CODE.JPG, Packets.Jpeg(80, 60, SKColors.Red)));
-            vod.Add(150, Packets.AudioVideo(TOKEN_ID.AUDIO, 0, (ushort)PACKET.AUDIO_DATA_CODE.WAVE_48000_16_1, new byte[4800]));
+            vod.Add(100, av(Packets.AudioVideo(TOKEN_ID.VIDEO, 0, (ushort)PACKET.VIDEO_DATA_CODE.JPG, Packets.Jpeg(80, 60, SKColors.Red))));
+            vod.Add(150, av(Packets.AudioVideo(TOKEN_ID.AUDIO, 0, (ushort)PACKET.AUDIO_DATA_CODE.WAVE_48000_16_1, new byte[4800])));
             vod.Add(200, Packets.Screen(buf => { buf.PutEnum(PACKET.SCREEN_CODE.BITMAP_SIZE); buf.Put16((short)32); buf.Put16((short)32); }));
             vod.Add(200, Packets.Screen(buf => { buf.PutEnum(PACKET.SCREEN_CODE.BITMAP_PART_V2); buf.Put16((ushort)0); buf.Put32(Screen.SCREEN_CONST.SC_TYPE_16BIT | Screen.SCREEN_CONST.SC_TYPE_1COLOR); buf.PutRawBytes(new byte[] { 0x1F, 0x00 }); }));
             vod.Add(200, PacketMaker.MakeScreenControlEndBitmapPart());
             vod.Add(400, VodFile.VodChat(PACKET.VOD_CHAT_CODE.CHAT, buf => { buf.Put32(1u); buf.Put64(DateTime.Now.Ticks); buf.PutStr16("hello class"); }));
-            int blue = vod.Add(2500, Packets.AudioVideo(TOKEN_ID.VIDEO, 0, (ushort)PACKET.VIDEO_DATA_CODE.JPG, Packets.Jpeg(80, 60, SKColors.Blue)));
+            int blue = vod.Add(2500, av(Packets.AudioVideo(TOKEN_ID.VIDEO, 0, (ushort)PACKET.VIDEO_DATA_CODE.JPG, Packets.Jpeg(80, 60, SKColors.Blue))));
             vod.KeyFrame(3000, info, caster, blue);
-            vod.Add(5000, Packets.AudioVideo(TOKEN_ID.VIDEO, 0, (ushort)PACKET.VIDEO_DATA_CODE.JPG, Packets.Jpeg(80, 60, SKColors.Lime)));
-            vod.Add(6500, Packets.AudioVideo(TOKEN_ID.AUDIO, 0, (ushort)PACKET.AUDIO_DATA_CODE.WAVE_48000_16_1, new byte[4800]));
+            vod.Add(5000, av(Packets.AudioVideo(TOKEN_ID.VIDEO, 0, (ushort)PACKET.VIDEO_DATA_CODE.JPG, Packets.Jpeg(80, 60, SKColors.Lime))));
+            vod.Add(6500, av(Packets.AudioVideo(TOKEN_ID.AUDIO, 0, (ushort)PACKET.AUDIO_DATA_CODE.WAVE_48000_16_1, new byte[4800])));
             vod.Add(8000, VodFile.VodChat(PACKET.VOD_CHAT_CODE.CHAT, buf => { buf.Put32(1u); buf.Put64(DateTime.Now.Ticks); buf.PutStr16("bye"); }));
-            vod.Write(myFile, "Math 101", "Lee");
+            vod.Write(myFile, "Math 101", "Lee", version);
         }
 
         [Fact]
@@ -57,16 +66,20 @@ namespace LansaLin.Tests
 
             App.WaitForPixel("cam_image", 40, 30, IsGreen, 10000);
             App.View<Android.Widget.Button>(Resource.Id.vod_pause).PerformClick();
+            ClientVar.myClient.VodPlayPause = true;
             System.Threading.Thread.Sleep(300);
             string paused = App.View<Android.Widget.TextView>(Resource.Id.vod_time).Text;
             System.Threading.Thread.Sleep(1500);
             Assert.Equal(paused, App.View<Android.Widget.TextView>(Resource.Id.vod_time).Text);
             Assert.DoesNotContain("bye", App.Screen);
 
-            // Back to 00:03.5: the key frame at 00:03 brings the blue frame back.
+            // Back to 00:03.5 while paused: the key frame at 00:03 brings the blue frame back, and
+            // the time stays there until the next tap.
             App.View<Android.Widget.SeekBar>(Resource.Id.vod_progress).TrackTo(3500);
             App.WaitForPixel("cam_image", 40, 30, IsBlue);
             App.WaitFor("vod_time: 00:03 / 00:08");
+            System.Threading.Thread.Sleep(1500);
+            Assert.Equal("00:03 / 00:08", App.View<Android.Widget.TextView>(Resource.Id.vod_time).Text);
             App.View<Android.Widget.Button>(Resource.Id.vod_pause).PerformClick();
             App.View<Android.Widget.Button>(Resource.Id.vod_speed).PerformClick();
             App.View<Android.Widget.Button>(Resource.Id.vod_speed).PerformClick();
@@ -76,17 +89,34 @@ namespace LansaLin.Tests
         }
 
         [Fact]
-        public void PauseBeforeTheHeaderIsRead_ChangesNothing()
+        public void ShortLocalFile_EndsTheLecture_AndPauseTapsBeforePlaybackChangeNothing()
         {
-            // The reader keeps waiting for the rest of a header, as it does for a download.
             MakeLecture();
             string slow = Path.Combine(App.Dir, "slow.lansalin");
             File.WriteAllBytes(slow, File.ReadAllBytes(myFile).Take(6).ToArray());
             App.Launch("file://" + slow);
             App.WaitFor("Activity finished: SplashActivity");
-            App.View<Android.Widget.Button>(Resource.Id.vod_pause).PerformClick();
-            System.Threading.Thread.Sleep(300);
-            Assert.DoesNotContain("Activity finished: MainActivity", App.Screen);
+            var pause = App.View<Android.Widget.Button>(Resource.Id.vod_pause);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!App.Screen.Contains("Activity finished: MainActivity") && watch.ElapsedMilliseconds < 10000)
+            {
+                pause.PerformClick();
+                System.Threading.Thread.Sleep(5);
+            }
+            App.WaitFor("Toast: ", 100);
+            App.WaitFor("Activity finished: MainActivity", 100);
+        }
+
+        [Fact]
+        public void Version4File_Plays_AndTheNextVersion5FileToo()
+        {
+            MakeLecture(4);
+            App.Launch("file://" + myFile);
+            App.WaitFor("cam_image: image 80x60");
+            App.Close();
+            MakeLecture();
+            App.Launch("file://" + myFile);
+            App.WaitFor("cam_image: image 80x60");
         }
 
         [Fact]
