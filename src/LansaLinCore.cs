@@ -268,14 +268,8 @@ namespace LansaLin
             BitmapOutStruct p = ClientVar.myClient.GetScreenOut(myScreenAutoOpen);
             if (p != null)
             {
-                // The bitmap is disposed by using, then Dispose is called again.
-                // UpdateStudentScreen keeps a reference to this same object.
-                using (LansaLin.PortBitmap serised = p.Bitmap)
-                {
-                    UpdateStudentScreen(serised);
-                }
-                if (p.Bitmap != null)
-                    p.Bitmap.Dispose();
+                // UpdateStudentScreen keeps the bitmap and disposes it when the next one comes.
+                UpdateStudentScreen(p.Bitmap);
             }
         }
 
@@ -319,6 +313,8 @@ namespace LansaLin
                         // A disconnect message carries its error code in msg and starts a relogin
                         // instead of exiting.
                         ReLogin((LIVE_SAM_ERROR_CODE)c.msg);
+                        if (!On)
+                            return;
                         break;
                     case CHAT_OUTPUT_CODE.EXIT:
                         AppExit((LIVE_SAM_ERROR_CODE)c.msg);

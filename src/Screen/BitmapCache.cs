@@ -31,6 +31,13 @@ namespace LansaLin.Screen
         }
         protected override void FreeRessources()
         {
+            lock (LOCK_OBJ) { Utils.SafeDispose(ref myBitmap); }
+            lock (LOCK_OBJ_UNPACK_FUNC)
+            {
+                foreach (var part in myParts.Values)
+                    part.Dispose();
+                myParts.Clear();
+            }
         }
 
         public bool Need2Decode { get { return myFirstChanged; } }

@@ -222,10 +222,13 @@ namespace LansaLin.Screen {
 			// draw cursor
 			if(myMouseCursor != null && myEndPos.X >= 0 && myEndPos.Y >= 0 && !IsCursorOut && !Config.IsWhiteboardOwner) {
 				// The pointer is drawn only at non-negative positions, when it is not idle and the
-				// local user is not the whiteboard owner. Drawing it refreshes the idle timer.
+				// local user is not the whiteboard owner. Drawing it at a new position refreshes the
+				// idle timer.
 				PortBitmap.BitmapCopyTo(myMouseCursor, gw, myEndPos.X, myEndPos.Y);
-				myReservePos = myEndPos;
-				myReservePosTicks = DateTime.Now.Ticks;
+				if(myReservePos != myEndPos) {
+					myReservePos = myEndPos;
+					myReservePosTicks = DateTime.Now.Ticks;
+				}
 			}
 		}
 

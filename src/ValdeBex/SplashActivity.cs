@@ -128,7 +128,10 @@ namespace ValdeBex
 
         protected override void OnStop()
         {
-            // Writing on stop persists the default login address stored in OnCreate.
+            // Writing on stop persists the default login address stored in OnCreate. The timer
+            // is made again by OnStart.
+            if (myTimer != null)
+                myTimer.Dispose();
             Config.Write();
             base.OnStop();
         }
@@ -211,8 +214,8 @@ namespace ValdeBex
                 {
                     string key = arr[0];
                     string value = arr[1];
-                    // Add throws if the same key appears twice in the query.
-                    map.Add(key, value);
+                    // A key that appears twice keeps its first value.
+                    map.TryAdd(key, value);
                 }
             }
 
