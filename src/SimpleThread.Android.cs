@@ -277,7 +277,8 @@ namespace LansaLin
                     if (this.myTimeout != Timeout.Infinite)
                     {
                         // Int32.MinValue as remain marks a timeout call rather than a real item.
-                        this.myCallback(this.myDefaultValue, Int32.MinValue);
+                        try { this.myCallback(this.myDefaultValue, Int32.MinValue); }
+                        catch (Exception ex) { D.Dump(D.LEVEL.ERROR, ex); }
                     }
                 }
                 else
@@ -308,8 +309,10 @@ namespace LansaLin
             {
                 if (IsDisposed) break;
                 // remain is the queue size right after this dequeue. Other workers or producers
-                // can change it at the same moment.
-                this.myCallback(_Item, this.myQueue.Count);
+                // can change it at the same moment. An exception from one item is logged and the
+                // rest are still handed on.
+                try { this.myCallback(_Item, this.myQueue.Count); }
+                catch (Exception ex) { D.Dump(D.LEVEL.ERROR, ex); }
             }
         }
     }
@@ -619,13 +622,14 @@ namespace LansaLin
         {
             MultiJobStruct item = (MultiJobStruct)obj;
 
-            // If function throws, the semaphore is never released, so a waiting caller blocks
-            // forever.
-            item.function(item.argument);
-
-            if (item.sem != null)
+            // Released even if function throws, so a waiting caller never blocks forever.
+            try { item.function(item.argument); }
+            finally
             {
-                item.sem.Release();
+                if (item.sem != null)
+                {
+                    item.sem.Release();
+                }
             }
         }
 

@@ -1,0 +1,24 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace LansaLin.Tests
+{
+    public class SharedPieceTests
+    {
+        [Fact]
+        public void PoolJobs_ThatThrow_NeitherHangTheCallerNorStopTheQueue()
+        {
+            var jobs = Task.Run(() => PortThreadPoolMultiJob<int>.Enqueue2ThreadPool(PORT_THREAD_POOL_PRIORITY.MSG_BOX, n => throw new InvalidOperationException(), new[] { 1, 2 }));
+            Assert.True(jobs.Wait(5000));
+
+            var second = new ManualResetEventSlim();
+            var queue = new EventQueueThread<int>((n, remain) => { if (n == 1) throw new InvalidOperationException(); second.Set(); }, 1);
+            queue.Enqueue(1);
+            queue.Enqueue(2);
+            Assert.True(second.Wait(5000));
+            queue.Stop(5000);
+        }
+    }
+}
