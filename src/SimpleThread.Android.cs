@@ -285,7 +285,7 @@ namespace LansaLin
                 {
                     // The idle timer is armed only after an event has been handled. A negative
                     // timeout given through the second constructor means no timeout callback.
-                    NowTimeout = this.myTimeout;
+                    NowTimeout = this.myTimeout < 0 ? Timeout.Infinite : this.myTimeout;
                     bool isBreak = WaHaIndex == 0;
 
                     // One wake-up drains the whole queue, so leftover semaphore counts later cause
@@ -404,11 +404,11 @@ namespace LansaLin
             // selects the high queue.
             if ((prio & PORT_THREAD_POOL_PRIORITY.SOCKET_EVENT) != 0)
             {
-                myPortThreadPool[0]._Enqueue2ThreadPool(prio, function, argument);
+                myPortThreadPool[0]?._Enqueue2ThreadPool(prio, function, argument);
             }
             else
             {
-                myPortThreadPool[1]._Enqueue2ThreadPool(prio, function, argument);
+                myPortThreadPool[1]?._Enqueue2ThreadPool(prio, function, argument);
             }
         }
         private void _Enqueue2ThreadPool(PORT_THREAD_POOL_PRIORITY prio, WaitCallback function, object argument)
@@ -530,9 +530,9 @@ namespace LansaLin
         }
         private void Callback(object obj)
         {
-            // Callback exceptions are swallowed so the finally block always passes its slot on.
+            // Callback exceptions are logged, and the finally block always passes its slot on.
             try { this.myCallback((T)obj); }
-            catch { }
+            catch (Exception ex) { D.Dump(D.LEVEL.ERROR, ex); }
             finally
             {
                 bool isDo = false;
