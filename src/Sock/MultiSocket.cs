@@ -213,7 +213,8 @@ namespace LansaLin.Sock
 			var bReturn = false;
 			var SockBufferIndex = 0;
 
-			while(SockBufferIndex < SockBufferLength)
+			// A zero-length packet whose header ends the chunk still gets its pass to complete.
+			while(SockBufferIndex < SockBufferLength || (!sock.myRecvHeaderFlag && sock.myRecvIndex == sock.myRecvLength))
 			{
 				int iLength;
 

@@ -1,6 +1,9 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using LansaLin.Sock;
 using Xunit;
 
 namespace LansaLin.Tests
@@ -19,6 +22,20 @@ namespace LansaLin.Tests
             queue.Enqueue(2);
             Assert.True(second.Wait(5000));
             queue.Stop(5000);
+        }
+
+        [Fact]
+        public void Socket_DeliversAnEmptyPacket_WhoseHeaderEndsTheChunk()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var got = new ManualResetEventSlim();
+            using var sock = new SingleSocket<SimpleSendQueue>("test", (IPEndPoint)listener.LocalEndpoint, e => { }, (tok, bytes) => got.Set());
+            using var peer = listener.AcceptSocket();
+            sock.StartReceive();
+            peer.Send(new byte[] { (byte)TOKEN_ID.CHAT, 0, 0, 0, 0 });
+            Assert.True(got.Wait(3000));
+            listener.Stop();
         }
     }
 }
