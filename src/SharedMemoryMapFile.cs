@@ -34,8 +34,8 @@ namespace LansaLin
         public void Write(byte[] bytes)
         {
             myFileMutex.WaitOne();
-            myAccessor.WriteArray(0, bytes, 0, bytes.Length);
-            myFileMutex.ReleaseMutex();
+            try { myAccessor.WriteArray(0, bytes, 0, bytes.Length); }
+            finally { myFileMutex.ReleaseMutex(); }
         }
 
         public byte[] Read()
@@ -301,61 +301,69 @@ namespace LansaLin
         public void WriteRecord(UInt64 Key, byte[] Value)
         {
             mySharedFile.Lock();
-
-            // Lookup runs under the lock because another process may have moved records since the
-            // cache was filled.
-            int offset = Key2Offset(Key);
-            if (offset < 0)
+            try
             {
-                int oldCount = GetCount();
-                int count = oldCount + 1;
-                SetCount(count);
-                // New records append at the old count; for example, with ValueSize 16 and 3
-                // records, the new one starts at 4 + 3 * 24 = 76.
-                offset = Index2Offset(oldCount);
-                myOffsetCache[Key] = offset;
-                D.Write(D.LEVEL.DEBUG, "SharedServerRecord...NewObject's Offset = " + offset + " Count = " + count);
+                // Lookup runs under the lock because another process may have moved records since the
+                // cache was filled.
+                int offset = Key2Offset(Key);
+                if (offset < 0)
+                {
+                    int oldCount = GetCount();
+                    int count = oldCount + 1;
+                    SetCount(count);
+                    // New records append at the old count; for example, with ValueSize 16 and 3
+                    // records, the new one starts at 4 + 3 * 24 = 76.
+                    offset = Index2Offset(oldCount);
+                    myOffsetCache[Key] = offset;
+                    D.Write(D.LEVEL.DEBUG, "SharedServerRecord...NewObject's Offset = " + offset + " Count = " + count);
+                }
+
+                mySharedFile.SetOffset(offset);
+                mySharedFile.Write64(Key);
+                mySharedFile.WriteBytes(Value);
             }
-
-            mySharedFile.SetOffset(offset);
-            mySharedFile.Write64(Key);
-            mySharedFile.WriteBytes(Value);
-
-            mySharedFile.Unlock();
+            finally
+            {
+                mySharedFile.Unlock();
+            }
         }
 
         public void Remove(UInt64 Key)
         {
             mySharedFile.Lock();
-
-            int offset = Key2Offset(Key);
-            if (0 <= offset)
+            try
             {
-                int oldCount = GetCount();
-                int offsetTail = Index2Offset(oldCount - 1);
-                byte[] tailRecord;
-                // Removal swaps the tail record into the hole, keeping records contiguous; record
-                // order is therefore not stable.
-                if (offsetTail != offset)
+                int offset = Key2Offset(Key);
+                if (0 <= offset)
                 {
+                    int oldCount = GetCount();
+                    int offsetTail = Index2Offset(oldCount - 1);
+                    byte[] tailRecord;
+                    // Removal swaps the tail record into the hole, keeping records contiguous; record
+                    // order is therefore not stable.
+                    if (offsetTail != offset)
+                    {
+                        mySharedFile.SetOffset(offsetTail);
+                        tailRecord = mySharedFile.ReadBytes(KEY_SIZE + myValueSize);
+                        mySharedFile.SetOffset(offset);
+                        mySharedFile.WriteBytes(tailRecord);
+                    }
+
+                    // The vacated tail slot is zeroed so stale data is not left beyond the count.
+                    byte[] zero = new byte[KEY_SIZE + myValueSize];
+                    Utils.ArrayClear(zero);
                     mySharedFile.SetOffset(offsetTail);
-                    tailRecord = mySharedFile.ReadBytes(KEY_SIZE + myValueSize);
-                    mySharedFile.SetOffset(offset);
-                    mySharedFile.WriteBytes(tailRecord);
+                    mySharedFile.WriteBytes(zero);
+
+                    SetCount(oldCount - 1);
+
+                    myOffsetCache.Remove(Key);
                 }
-
-                // The vacated tail slot is zeroed so stale data is not left beyond the count.
-                byte[] zero = new byte[KEY_SIZE + myValueSize];
-                Utils.ArrayClear(zero);
-                mySharedFile.SetOffset(offsetTail);
-                mySharedFile.WriteBytes(zero);
-
-                SetCount(oldCount - 1);
-
-                myOffsetCache.Remove(Key);
             }
-
-            mySharedFile.Unlock();
+            finally
+            {
+                mySharedFile.Unlock();
+            }
         }
 
         private int Key2Offset(UInt64 Key)
