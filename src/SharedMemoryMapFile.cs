@@ -157,9 +157,8 @@ namespace LansaLin
 
         public String ReadStr16()
         {
-            // The length prefix is a signed 16-bit read, while WriteStr16 writes it unsigned, so
-            // byte lengths above 32767 read back negative.
-            int u16 = Read16();
+            // The length prefix is unsigned, as WriteStr16 writes it.
+            int u16 = (ushort)Read16();
             byte[] bytes = ReadBytes(u16);
             return StringLib.BytesToStr(bytes);
         }
