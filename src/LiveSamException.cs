@@ -75,13 +75,11 @@ namespace LansaLin
 					case LIVE_SAM_ERROR_CODE.WHISPER_REFUSED:											return "The user refused whisper";
 					case LIVE_SAM_ERROR_CODE.CASTER_IS_FULL:											return "Permission is full";
 					case LIVE_SAM_ERROR_CODE.AUDIO_DEVICE_LOST:											return "Audio device is removed";
-					// These four return an empty string rather than breaking, so English users get
-					// a blank message here instead of the Korean text; an empty result still
-					// counts as found and never becomes the enum name.
-					case LIVE_SAM_ERROR_CODE.NUM_GEN_FULL:												return "";
-					case LIVE_SAM_ERROR_CODE.NOT_VOD_FILE:												return "";
-					case LIVE_SAM_ERROR_CODE.VOD_OLD_VERSION:											return "";
-					case LIVE_SAM_ERROR_CODE.NOT_FOUND_VOD_FILE:										return "";
+					// These four have no English text yet, so they break out to the Korean message.
+					case LIVE_SAM_ERROR_CODE.NUM_GEN_FULL:												break;
+					case LIVE_SAM_ERROR_CODE.NOT_VOD_FILE:												break;
+					case LIVE_SAM_ERROR_CODE.VOD_OLD_VERSION:											break;
+					case LIVE_SAM_ERROR_CODE.NOT_FOUND_VOD_FILE:										break;
 					case LIVE_SAM_ERROR_CODE.CHAT_ENABLED:												return "The chat function is enabled";
 					case LIVE_SAM_ERROR_CODE.TEACHER_INVAILD_USER:										return "The user can not be privileged";
 					default: break;

@@ -148,7 +148,7 @@ namespace LansaLin {
 
 		private void			MoveNext() {
 			myNext++;
-			if (myNext >= myMax) {
+			if (myNext > myMax || myNext < myMin) {
 				myNext = myMin;
 			}
 		}

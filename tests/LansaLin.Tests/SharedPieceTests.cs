@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -22,6 +23,18 @@ namespace LansaLin.Tests
             queue.Enqueue(2);
             Assert.True(second.Wait(5000));
             queue.Stop(5000);
+        }
+
+        [Fact]
+        public void NumberGenerator_IssuesItsMaximum_AndItsFullErrorHasEnglishText()
+        {
+            var gen = new NumGenerator32(1, 3);
+            Assert.Equal(new uint[] { 1, 2, 3 }, new[] { gen.NewNumber(), gen.NewNumber(), gen.NewNumber() });
+            var full = Assert.Throws<LiveSamException>(() => gen.NewNumber());
+            var culture = CultureInfo.CurrentUICulture;
+            CultureInfo.CurrentUICulture = new CultureInfo("en");
+            try { Assert.NotEmpty(full.ErrorCode.Enum2String()); }
+            finally { CultureInfo.CurrentUICulture = culture; }
         }
 
         [Fact]
