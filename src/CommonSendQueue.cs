@@ -27,9 +27,7 @@ namespace LansaLin {
         {
             myChatQueue.Clear();
             myAudioQueue.Clear();
-            // Unlike the other queues, the video slots are set to null rather than emptied, so a
-            // _Dequeue after ClearAll would throw on myVideoQueue.Length.
-            myVideoQueue = null;
+            Array.Clear(myVideoQueue, 0, myVideoQueue.Length);
             myBitmapQueue.Clear();
             myWhiteBoardQueue.Clear();
         }
