@@ -40,7 +40,8 @@ namespace LansaLin {
 							// FileShare.Read lets other readers view the log while this process
 							// holds it open.
 							s = File.Open(FN, LogAppend ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read);
-							w = new StreamWriter(s, Encoding.UTF8);
+							// Synchronized, as CloseLogFile flushes it while the queue thread may still write.
+							w = TextWriter.Synchronized(new StreamWriter(s, Encoding.UTF8));
 							myWriter = w;
 						} catch {
 							Utils.SafeDispose(ref w);
