@@ -116,7 +116,7 @@ namespace LansaLin
                 {
                     return;
                 }
-                XmlTextReader reader = new XmlTextReader(configFileName);
+                using XmlTextReader reader = new XmlTextReader(configFileName);
                 // External resolution is off, so DTD and entity references are not fetched.
                 reader.XmlResolver = null;
                 reader.WhitespaceHandling = WhitespaceHandling.None;
@@ -159,7 +159,7 @@ namespace LansaLin
 
                 // The file is overwritten fully each time. Keys must be valid XML element names,
                 // or the write throws and is silently dropped.
-                XmlTextWriter textWriter = new XmlTextWriter(configFileName, null);
+                using XmlTextWriter textWriter = new XmlTextWriter(configFileName, null);
                 textWriter.Formatting = Formatting.Indented;
                 textWriter.WriteStartDocument();
                 textWriter.WriteComment("This file stores configuration of LansaLin");
