@@ -189,11 +189,11 @@ namespace LansaLin
 
                 String line = Encoding.Default.GetString(buffer, offset, len);
                 int equalIndex = line.IndexOf('=');
-                // A duplicate key in the section makes Dictionary.Add throw.
+                // A repeated key keeps its first value, as GetPrivateProfileString reads it.
                 if (equalIndex == -1)
-                    dict.Add(line, "");
+                    dict.TryAdd(line, "");
                 else
-                    dict.Add(line.Substring(0, equalIndex), line.Substring(equalIndex + 1));
+                    dict.TryAdd(line.Substring(0, equalIndex), line.Substring(equalIndex + 1));
 
                 offset += len + 1;
             }
