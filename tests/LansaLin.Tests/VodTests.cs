@@ -92,9 +92,9 @@ namespace LansaLin.Tests
         public void ShortLocalFile_EndsTheLecture_AndPauseTapsBeforePlaybackChangeNothing()
         {
             MakeLecture();
-            string slow = Path.Combine(App.Dir, "slow.lansalin");
-            File.WriteAllBytes(slow, File.ReadAllBytes(myFile).Take(6).ToArray());
-            App.Launch("file://" + slow);
+            string truncated = Path.Combine(App.Dir, "truncated.lansalin");
+            File.WriteAllBytes(truncated, File.ReadAllBytes(myFile).Take(6).ToArray());
+            App.Launch("file://" + truncated);
             App.WaitFor("Activity finished: SplashActivity");
             var pause = App.View<Android.Widget.Button>(Resource.Id.vod_pause);
             var watch = System.Diagnostics.Stopwatch.StartNew();
