@@ -73,8 +73,8 @@ namespace LansaLin {
         /// </summary>
         protected override BufferStruct _Dequeue()
         {
-            LinkedList<ArraySegment<byte>> l = new LinkedList<ArraySegment<byte>>();
-            int l2 = 0;
+            LinkedList<ArraySegment<byte>> segments = new LinkedList<ArraySegment<byte>>();
+            int totalLength = 0;
 
             DeleteOldQueue();
 
@@ -106,46 +106,46 @@ namespace LansaLin {
                 need2Refresh = true;
             }
 
-            while (myChatQueue.Count > 0 && l2 < MAX_PACKET_LENGTH) {
+            while (myChatQueue.Count > 0 && totalLength < MAX_PACKET_LENGTH) {
                 byte[] b = myChatQueue.Dequeue();
 
-                l.AddLast(new ArraySegment<byte>(b));
-                l2 += b.Length;
+                segments.AddLast(new ArraySegment<byte>(b));
+                totalLength += b.Length;
             }
 
-            while (myAudioQueue.Count > 0 && l2 < MAX_PACKET_LENGTH) {
+            while (myAudioQueue.Count > 0 && totalLength < MAX_PACKET_LENGTH) {
                 TimeBytes b = myAudioQueue.Dequeue();
 
-                l.AddLast(new ArraySegment<byte>(b.bytes));
-                l2 += b.bytes.Length;
+                segments.AddLast(new ArraySegment<byte>(b.bytes));
+                totalLength += b.bytes.Length;
             }
 
             // Each of the 16 slots keeps only its latest frame. Slots are cleared as they are
             // sent, so the same frame is never sent twice.
-            for (int i = 0; i < myVideoQueue.Length && l2 < MAX_PACKET_LENGTH; i++)
+            for (int i = 0; i < myVideoQueue.Length && totalLength < MAX_PACKET_LENGTH; i++)
             {
                 if (myVideoQueue[i] != null)
                 {
-                    l.AddLast(new ArraySegment<byte>(myVideoQueue[i]));
-                    l2 += myVideoQueue[i].Length;
+                    segments.AddLast(new ArraySegment<byte>(myVideoQueue[i]));
+                    totalLength += myVideoQueue[i].Length;
                     myVideoQueue[i] = null;
                 }
             }
 
-            while (myWhiteBoardQueue.Count>0 && l2 < MAX_PACKET_LENGTH) {
+            while (myWhiteBoardQueue.Count>0 && totalLength < MAX_PACKET_LENGTH) {
                 byte[] b = myWhiteBoardQueue.Dequeue();
-                l.AddLast(new ArraySegment<byte>(b));
-                l2 += b.Length;
+                segments.AddLast(new ArraySegment<byte>(b));
+                totalLength += b.Length;
             }
 
-            while (myBitmapQueue.Count > 0 && l2 < MAX_PACKET_LENGTH) {
+            while (myBitmapQueue.Count > 0 && totalLength < MAX_PACKET_LENGTH) {
                 byte[] b = myBitmapQueue.Dequeue();
 
-                l.AddLast(new ArraySegment<byte>(b));
-                l2 += b.Length;
+                segments.AddLast(new ArraySegment<byte>(b));
+                totalLength += b.Length;
             }
 
-            return (l2 > 0) ? new BufferStruct(l.ToArray(), l2) : null;
+            return (totalLength > 0) ? new BufferStruct(segments.ToArray(), totalLength) : null;
         }
 
         /// <summary>

@@ -236,8 +236,8 @@ namespace LansaLin {
 			// A body counts as multi-line only if a newline comes before its last character, so
 			// "a\n" is one line. The body must not be empty, because its last character is read
 			// below.
-			int LastCR = LogBody.IndexOf('\n');
-			bool HaveMultiLines = (LastCR >= 0) && (LastCR < LogBody.Length - 1);
+			int FirstLF = LogBody.IndexOf('\n');
+			bool HaveMultiLines = (FirstLF >= 0) && (FirstLF < LogBody.Length - 1);
 
 			//ENCODE STRING
 			sb.Append("[%LOG ");

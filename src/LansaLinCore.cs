@@ -116,12 +116,12 @@ namespace LansaLin
                 FrontEndEp = new IPEndPoint(IPAddress.Parse(ServerIP), int.Parse(ServerPort));
                 IPEndPoint LogInEp;
                 RootClient4ClientUser.ConnectionStruct newCS;
-                using (var RootRowend = new RootClient4ClientUser(FrontEndEp))
+                using (var rootClient = new RootClient4ClientUser(FrontEndEp))
                 {
-                    RootRowend.Start();
+                    rootClient.Start();
                     if (Config.RentMode)
                     {
-                        newCS = RootRowend.UserLogin4Rent(UserLoginId, Password, UserLevel, UserNickName, SiteCode, LectureKey, LectureTitle);
+                        newCS = rootClient.UserLogin4Rent(UserLoginId, Password, UserLevel, UserNickName, SiteCode, LectureKey, LectureTitle);
                     }
                     else
                     {
@@ -153,13 +153,13 @@ namespace LansaLin
             {
                 Thread.Sleep(500);
 
-                using (var rowend = new RootClient4ClientUser(FrontEndEp))
+                using (var rootClient = new RootClient4ClientUser(FrontEndEp))
                 {
-                    rowend.Start();
+                    rootClient.Start();
                     RootClient4ClientUser.ConnectionStruct conStruct;
                     if (Config.RentMode)
                     {
-                         conStruct = rowend.UserLogin4Rent(UserLoginId, Password, userLevel, UserNickName, SiteCode, LectureKey, LectureTitle);
+                         conStruct = rootClient.UserLogin4Rent(UserLoginId, Password, userLevel, UserNickName, SiteCode, LectureKey, LectureTitle);
                     }
                     else
                     {

@@ -132,8 +132,8 @@ namespace LansaLin
         {
             try
             {
-                // Despite the name, this value is bytes per pixel; only 2 selects Rgb565.
-                int bpp = GetBitsPerPixel(ppf);
+                // Only 2 bytes per pixel selects Rgb565.
+                int bpp = GetBytesPerPixel(ppf);
                 Bitmap.Config config = bpp == 2 ? Bitmap.Config.Rgb565 : Bitmap.Config.Argb8888;
                 Bitmap bmp = Bitmap.CreateBitmap(w, h, config);
                 return bmp;
@@ -144,7 +144,7 @@ namespace LansaLin
             }
         }
 
-        private static int GetBitsPerPixel(PortPixelFormat ppf)
+        private static int GetBytesPerPixel(PortPixelFormat ppf)
         {
             switch (ppf)
             {

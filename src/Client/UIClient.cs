@@ -499,18 +499,18 @@ namespace LansaLin.Client
 
                 // width
                 System.Array.Copy(video, i, sizeBytes, 0, sizeof(int));
-                int diffWidth = System.BitConverter.ToInt32(sizeBytes, 0);
+                int width = System.BitConverter.ToInt32(sizeBytes, 0);
                 i += sizeof(int);
 
                 // height
                 System.Array.Copy(video, i, sizeBytes, 0, sizeof(int));
-                int diffHeight = System.BitConverter.ToInt32(sizeBytes, 0);
+                int height = System.BitConverter.ToInt32(sizeBytes, 0);
                 i += sizeof(int);
 
                 // bytesSize
                 int bytesSize = video.Length - i;
 
-                if ((diffWidth + diffHeight + bytesSize == 0) && h264Decoders[CasterPos] != null)
+                if ((width + height + bytesSize == 0) && h264Decoders[CasterPos] != null)
                 {
                     h264Decoders[CasterPos].Dispose();
                     h264Decoders[CasterPos] = null;
@@ -518,10 +518,10 @@ namespace LansaLin.Client
                 }
 
                 // mp4 bytes 
-                byte[] hashedBytes = new byte[bytesSize];
-                System.Array.Copy(video, i, hashedBytes, 0, bytesSize);
+                byte[] frameBytes = new byte[bytesSize];
+                System.Array.Copy(video, i, frameBytes, 0, bytesSize);
 
-                Size newSize = new Size(diffWidth, diffHeight);
+                Size newSize = new Size(width, height);
 
                 if (!ffmpegFrameSizes[CasterPos].Equals(newSize))
                 {
@@ -538,7 +538,7 @@ namespace LansaLin.Client
                     h264Decoders[CasterPos] = new FFmpeg.H264Decoder(25, ffmpegFrameSizes[CasterPos]);
                 }
 
-                Android.Graphics.Bitmap bmp = h264Decoders[CasterPos].DecodeImage(hashedBytes);
+                Android.Graphics.Bitmap bmp = h264Decoders[CasterPos].DecodeImage(frameBytes);
 
                 lock (myVideoBitmap)
                 {

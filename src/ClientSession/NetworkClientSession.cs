@@ -248,7 +248,7 @@ namespace LansaLin.ClientSession {
 				case CHAT_PACKET_CODE.END:
 					break;
                 case CHAT_PACKET_CODE.USER_LOGIN: {
-                        string UserName = buffer.GetStr16();
+                        string UserLoginId = buffer.GetStr16();
                         LIVE_SAM_ERROR_CODE errCode = buffer.GetEnum<LIVE_SAM_ERROR_CODE>();
                         // A failed login stops parsing the rest of the packet.
                         if(errCode != LIVE_SAM_ERROR_CODE.NONE) {
@@ -256,13 +256,13 @@ namespace LansaLin.ClientSession {
 							return;
 						}
 						uint UserKey = buffer.Get32u();
-						string LectureId = buffer.GetStr16();
+						string UserNickName = buffer.GetStr16();
 						USER_LEVEL_CODE UserLevel = buffer.GetEnum<USER_LEVEL_CODE>();
-						uint LectureLevelCode = buffer.Get32u();
-						string EncryptKey = buffer.GetStr16();
-						string CenterUrl = buffer.GetStr16();
+						uint LectureKey = buffer.Get32u();
+						string LectureTitle = buffer.GetStr16();
+						string TeacherAlias = buffer.GetStr16();
 						BaseClient.ClientRecv_UserLogin(
-							UserKey, UserName, LectureId, UserLevel, LectureLevelCode, EncryptKey, CenterUrl);
+							UserKey, UserLoginId, UserNickName, UserLevel, LectureKey, LectureTitle, TeacherAlias);
 						break;
 					}
 				case CHAT_PACKET_CODE.ERROR_CODE: {
@@ -304,12 +304,11 @@ namespace LansaLin.ClientSession {
 				case CHAT_PACKET_CODE.USER_INFO: {
 						uint UserKey = buffer.Get32u();
 						string UserLoginId = buffer.GetStr16();
-						string Option = buffer.GetStr16();
+						string UserNickName = buffer.GetStr16();
 						USER_LEVEL_CODE level = (USER_LEVEL_CODE)buffer.GetByte();
-						DateTime lastAccess = buffer.GetDateTime();
-						// 32-imageBuffer = 26 + 6
-						byte[] img = buffer.Get(32);
-						BaseClient.ClientRecv_UserInfo(UserKey, UserLoginId, Option, level, lastAccess, img);
+						DateTime LoginTime = buffer.GetDateTime();
+						byte[] flags = buffer.Get(32);
+						BaseClient.ClientRecv_UserInfo(UserKey, UserLoginId, UserNickName, level, LoginTime, flags);
 						break;
 					}
 				case CHAT_PACKET_CODE.LECTURE_INFO:

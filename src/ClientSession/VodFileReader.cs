@@ -593,19 +593,19 @@ namespace LansaLin.ClientSession
                     var magic = myReader.ReadString();
 
                     // File Header
-                    var versionbeforeallow = myReader.ReadInt32();
+                    var version = myReader.ReadInt32();
                     if (!string.Equals(magic, "LANSALIN_VOD"))
                     {
-                        myClient.ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE.NOT_VOD_FILE); ;
+                        myClient.ClientRecv_UserLoginFailed(LIVE_SAM_ERROR_CODE.NOT_VOD_FILE);
                         return false;
                     }
                     // Each file sets the static version that the packets it sends are adjusted to.
-                    if (versionbeforeallow == 4)
+                    if (version == 4)
                     {
                         // 이전 버전 4
                         LansaLinPacket.VOD_VSERION = 4;
                     }
-                    else if (versionbeforeallow == 5)
+                    else if (version == 5)
                     {
                         // 최신 버전 5
                         LansaLinPacket.VOD_VSERION = 5;
@@ -693,17 +693,17 @@ namespace LansaLin.ClientSession
         {
             try
             {
-                var old_length = myReader.BaseStream.Length;
-                if (myOldFileSize == old_length)
+                var fileSize = myReader.BaseStream.Length;
+                if (myOldFileSize == fileSize)
                 {
                     // 이전과 같으면 무시
                     return;
                 }
 
-                myOldFileSize = old_length;
+                myOldFileSize = fileSize;
 
                 // A complete file exposes the full length from the header.
-                if (old_length == myFileFullSize)
+                if (fileSize == myFileFullSize)
                 {
                     myCurrPlayLength = myFullPlayLength;
                 }
@@ -712,7 +712,7 @@ namespace LansaLin.ClientSession
                     int length = 0;
                     foreach (var keyframe in myKeyFrames)
                     {
-                        if (old_length >= keyframe.FilePos1)
+                        if (fileSize >= keyframe.FilePos1)
                         {
                             length = keyframe.elapsed;
                         }

@@ -49,10 +49,10 @@ namespace LectureServer {
 		/// <summary>
 		/// Accepts on 127.0.0.1:port and runs serve on its own thread for each connection.
 		/// </summary>
-		static void Listen(string myName, int port, Action<Peer> serve) {
+		static void Listen(string name, int port, Action<Peer> serve) {
 			var listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
-			Log(myName + " listening on 127.0.0.1:" + port);
+			Log(name + " listening on 127.0.0.1:" + port);
 			new Thread(() => {
 				for(;;) {
 					var peer = new Peer(listener.AcceptSocket());
@@ -60,7 +60,7 @@ namespace LectureServer {
 						try {
 							serve(peer);
 						} catch(Exception e) {
-							Log(myName + " " + peer.myName + ": " + e.GetType().Name + " " + e.Message);
+							Log(name + " " + peer.myName + ": " + e.GetType().Name + " " + e.Message);
 						} finally {
 							peer.Close();
 						}
