@@ -163,10 +163,10 @@ namespace LansaLin {
 				ret = new byte[myLength];
 				offset = 0;
 			} else {
-				ret = new byte[5 + myLength];
+				ret = new byte[SOCKET_CONST.PACKET_HEADER_LENGTH + myLength];
 				ret[0] = (byte)TokId;
 				Utils.PutInt32(ret, 1, myLength);
-				offset = 5;
+				offset = SOCKET_CONST.PACKET_HEADER_LENGTH;
 			}
 
 			foreach(var item in myQueue) {
@@ -232,7 +232,7 @@ namespace LansaLin {
 		public GetBuffer(byte[] src) {
 			//offset = 5 OF ORIGINAL BUFFER
 			myBytes = src;
-			myOffset = 5;
+			myOffset = SOCKET_CONST.PACKET_HEADER_LENGTH;
 		}
 
 		public GetBuffer(byte[] src, int offset) {

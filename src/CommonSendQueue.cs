@@ -154,7 +154,7 @@ namespace LansaLin {
         /// </summary>
         private void DeleteOldQueue()
         {
-            while (myAudioQueue.Count > 60)
+            while (myAudioQueue.Count > CLIENT_AUDIO_CONST.AUDIO_MAX_PACKET_COUNT)
                 myAudioQueue.Dequeue();
         }
 

@@ -455,8 +455,8 @@ namespace LansaLin
 		/// ROOT_SERVER_VERSION equals SERVER_TOOL_MAGIC_CODE, and HOST_SERVER_VERSION is one
 		/// higher.
 		/// </summary>
-		public const int ROOT_SERVER_VERSION = 2053046304;
-		public const int HOST_SERVER_VERSION = 2053046305;
+		public const int ROOT_SERVER_VERSION = SERVER_TOOL_MAGIC_CODE;
+		public const int HOST_SERVER_VERSION = SERVER_TOOL_MAGIC_CODE + 1;
 		public const string BASIC_VERSION = "0.0.5";
 		public const string FULL_VERSION = "0.0.5";
 		public const string CLIENT_VERSION = "2.0.0.(220405A)";

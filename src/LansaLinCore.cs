@@ -61,9 +61,9 @@ namespace LansaLin
         }
         protected LansaLinCore() {
             // 16 output slots to match the video slots, though only slot 0 is updated.
-            myVideoAudioOut = new NewVideoAudioOut[16];
+            myVideoAudioOut = new NewVideoAudioOut[GLOBAL_CONST.MAX_CASTER_COUNT];
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < GLOBAL_CONST.MAX_CASTER_COUNT; i++)
             {
                 myVideoAudioOut[i] = new NewVideoAudioOut(new AVPanel());
             }
@@ -231,7 +231,7 @@ namespace LansaLin
             long diff = myLastUpdateTicks > 0 ? DateTime.Now.Ticks - myLastUpdateTicks : 0;
             myLastUpdateTicks = DateTime.Now.Ticks;
 
-            ushort index = 0; //강사 비디오만 수신, 출력
+            ushort index = GLOBAL_CONST.TEACHER_CASTER_POS; //강사 비디오만 수신, 출력
             {
                 AudioVideoOutStruct p = ClientVar.myClient.GetAudioVideoOut(index);
 
@@ -373,7 +373,7 @@ namespace LansaLin
         {
             // LOGOUT_NO_MSG and code 0 close the app without a toast. Any other code shows one
             // fixed message, not the code's own text.
-            if (ErrorCode == LIVE_SAM_ERROR_CODE.LOGOUT_NO_MSG || ErrorCode == 0)
+            if (ErrorCode == LIVE_SAM_ERROR_CODE.LOGOUT_NO_MSG || ErrorCode == LIVE_SAM_ERROR_CODE.NO_ERROR)
                 _AppExit(string.Empty);
             else
                 _AppExit((ErrorCode.Enum2String()));
@@ -429,7 +429,7 @@ namespace LansaLin
 
         public void AudioFlush()
         {
-            myVideoAudioOut[0].AudioFlush();
+            myVideoAudioOut[GLOBAL_CONST.TEACHER_CASTER_POS].AudioFlush();
         }
 
         // 강의 종료 및 close 
@@ -446,7 +446,7 @@ namespace LansaLin
             Utils.SafeDispose(ref ClientVar.myClient);
 
             
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < GLOBAL_CONST.MAX_CASTER_COUNT; i++)
             {
                 if (myVideoAudioOut[i] != null)
                 {

@@ -55,7 +55,7 @@ namespace LansaLin.Client
 
         protected BaseClient(string VodFileName) // VOD 파일명
         {
-            myUserLoginId = "VOD재생";
+            myUserLoginId = STOCK_USER_CONST.VOD_USER_LOGIN_ID;
             myClientSession = new VodClientSession(this, VodFileName);
         }
 

@@ -31,13 +31,13 @@ namespace LansaLin.Client
 
         readonly object LOCK_CASTER_OUT = new object();
 
-        PortBitmap[] myVideoBitmap = new PortBitmap[16];
+        PortBitmap[] myVideoBitmap = new PortBitmap[GLOBAL_CONST.MAX_CASTER_COUNT];
 
         ushort myCasterPos = ushort.MaxValue;
 
-        FFmpeg.H264Decoder[] h264Decoders = new FFmpeg.H264Decoder[16];
+        FFmpeg.H264Decoder[] h264Decoders = new FFmpeg.H264Decoder[GLOBAL_CONST.MAX_CASTER_COUNT];
 
-        Size[] ffmpegFrameSizes = new Size[16];
+        Size[] ffmpegFrameSizes = new Size[GLOBAL_CONST.MAX_CASTER_COUNT];
 
         public UIClient(string UserLoginId, string Password, IPEndPoint ep)
             : base (UserLoginId, Password, ep)
@@ -73,10 +73,10 @@ namespace LansaLin.Client
             myChatOutput = new MutexList<ChatOutputStruct>();
 
             myCasterOut = new Dictionary<ushort, CasterOutStruct>();
-            for (ushort i = 0; i < 16; ++i)
+            for (ushort i = 0; i < GLOBAL_CONST.MAX_CASTER_COUNT; ++i)
             {
                 myCasterOut[i] = new CasterOutStruct();
-                myDecoders[i] = OpusDecoder.Create(48000, 1);
+                myDecoders[i] = OpusDecoder.Create(CLIENT_AUDIO_CONST.SAMPLE_RATE, CLIENT_AUDIO_CONST.CHANNELS);
             }
 
             myBitmapCache = new BitmapCache();
@@ -1080,7 +1080,7 @@ namespace LansaLin.Client
 
 
         //음성 디코더를 음성 방송자에 따라 생성하고, 각 방송자에게로부터 받은 입력 정보를 각 디코더를 이용해 재생 출력.
-        private OpusDecoder[] myDecoders = new OpusDecoder[16];
+        private OpusDecoder[] myDecoders = new OpusDecoder[GLOBAL_CONST.MAX_CASTER_COUNT];
 
         // 캐스터 제외
         DateTime mySendAudioLastTick = DateTime.MinValue;

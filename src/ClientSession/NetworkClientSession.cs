@@ -30,7 +30,7 @@ namespace LansaLin.ClientSession {
 		/// <summary>
 		/// Chat sequence. It starts at 1 and advances only under LOCK_OBJ.
 		/// </summary>
-		private uint myLocalSeq = 1;
+		private uint myLocalSeq = CHAT_CONST.START_SEND_SEQ_NUM;
 		/// <summary>
 		/// Highest server counter accepted so far. It is sent with the login.
 		/// </summary>
@@ -103,7 +103,7 @@ namespace LansaLin.ClientSession {
 				return;
 			}
 			PutBuffer buffer = new PutBuffer();
-			buffer.Put16((ushort)5);
+			buffer.Put16((ushort)CHAT_PACKET_CODE.USER_LOGOUT);
 			buffer.Put32(UserKey);
 			buffer.Put16((ushort)CHAT_PACKET_CODE.END);
 			mySocket.SendQueue.EnqueueChat(buffer.ToByteArray(TOKEN_ID.CHAT));
@@ -307,7 +307,7 @@ namespace LansaLin.ClientSession {
 						string UserNickName = buffer.GetStr16();
 						USER_LEVEL_CODE level = (USER_LEVEL_CODE)buffer.GetByte();
 						DateTime LoginTime = buffer.GetDateTime();
-						byte[] flags = buffer.Get(32);
+						byte[] flags = buffer.Get(GLOBAL_CONST.USER_FLAGS_COUNT);
 						BaseClient.ClientRecv_UserInfo(UserKey, UserLoginId, UserNickName, level, LoginTime, flags);
 						break;
 					}
@@ -320,14 +320,14 @@ namespace LansaLin.ClientSession {
 						ushort count= buffer.Get16u();
 						// The count must be exactly 16. Otherwise the rest of the packet is
 						// abandoned.
-						if (16 != count) {
+						if (GLOBAL_CONST.MAX_CASTER_COUNT != count) {
 							// 개수가 맞지 않으면 크러시 위험때문에
 							D.NeverHere();
 							return;
 						}
 						ClientCasterStruct[] CasterInfos
-							= new ClientCasterStruct[16];
-						for (int i = 0; i < 16; i++)
+							= new ClientCasterStruct[GLOBAL_CONST.MAX_CASTER_COUNT];
+						for (int i = 0; i < GLOBAL_CONST.MAX_CASTER_COUNT; i++)
 							CasterInfos[i] = ClientCasterStruct.GetFromBuffer(buffer);
 						BaseClient.ClientRecv_CasterInfo(CasterInfos);
 						break;

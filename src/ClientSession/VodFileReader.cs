@@ -322,7 +322,7 @@ namespace LansaLin.ClientSession
             int read;
 
             // 5byte(1byte + 4byte) 읽기
-            var bytes1 = new Byte[5];
+            var bytes1 = new Byte[SOCKET_CONST.PACKET_HEADER_LENGTH];
             read = myReader.Read(bytes1, 0, bytes1.Length);
             if (read != bytes1.Length)
             {
@@ -333,7 +333,7 @@ namespace LansaLin.ClientSession
             var count = Utils.Int32(bytes1, 1); 
             // Rejects negative lengths and lengths whose 5-byte header would overflow the total
             // array size.
-            if (count < 0 || count > Int32.MaxValue - 5)
+            if (count < 0 || count > Int32.MaxValue - SOCKET_CONST.PACKET_HEADER_LENGTH)
             {
                 throw new InvalidDataException();
             }
@@ -345,9 +345,9 @@ namespace LansaLin.ClientSession
             }
 
             // 모두 읽기
-            var bytes = new Byte[5 + count];
-            Array.Copy(bytes1, bytes, 5);
-            read = myReader.Read(bytes, 5, count);
+            var bytes = new Byte[SOCKET_CONST.PACKET_HEADER_LENGTH + count];
+            Array.Copy(bytes1, bytes, SOCKET_CONST.PACKET_HEADER_LENGTH);
+            read = myReader.Read(bytes, SOCKET_CONST.PACKET_HEADER_LENGTH, count);
             if (read != count)
             {
                 throw new EndOfStreamException();
@@ -605,10 +605,10 @@ namespace LansaLin.ClientSession
                         // 이전 버전 4
                         LansaLinPacket.VOD_VSERION = 4;
                     }
-                    else if (version == 5)
+                    else if (version == GLOBAL_CONST.VOD_VERSION)
                     {
                         // 최신 버전 5
-                        LansaLinPacket.VOD_VSERION = 5;
+                        LansaLinPacket.VOD_VSERION = GLOBAL_CONST.VOD_VERSION;
                     }
                     else
                     {
@@ -670,9 +670,9 @@ namespace LansaLin.ClientSession
             // UserKey 이상한 거로 로그인되었다고 알려주고
             myClient.ClientRecv_UserLogin
                 (
-                UInt32.MaxValue - 1, "VOD재생", "VOD재생", 
+                UInt32.MaxValue - 1, STOCK_USER_CONST.VOD_USER_LOGIN_ID, "VOD재생", 
                 USER_LEVEL_CODE.STUDENT,
-                UInt32.MaxValue - 1, LectureTitle, TeacherAlias
+                STOCK_USER_CONST.VOD_LECTURE_KEY, LectureTitle, TeacherAlias
                 );
             // 유저리스트도 추가해주고
             foreach (var kv in myUsers)

@@ -112,12 +112,12 @@ namespace LansaLin.Screen
                         ushort pos = buf.Get16u();
                         uint flag = buf.Get32u();
                         bool MD5_FLAG = ((flag & SCREEN_CONST.SC_TYPE_MD5) != 0);
-                        if (MD5_FLAG && buf.Remain < 16) { D.NeverHere(); break; }
+                        if (MD5_FLAG && buf.Remain < GLOBAL_CONST.MD5_LENGTH) { D.NeverHere(); break; }
                         byte[] data;
                         byte[] md5;
                         if (MD5_FLAG)
                         {
-                            data = buf.Get(buf.Remain - 16);
+                            data = buf.Get(buf.Remain - GLOBAL_CONST.MD5_LENGTH);
                             md5 = buf.Get(buf.Remain);
                         }
                         else
@@ -250,7 +250,7 @@ namespace LansaLin.Screen
                         }
                     }
 
-                    PortThreadPoolMultiJob<int>.Enqueue2ThreadPool(PORT_THREAD_POOL_PRIORITY.WAVE_OUT_WRITE, UnpackFunc, idxary, true);
+                    PortThreadPoolMultiJob<int>.Enqueue2ThreadPool(PORT_THREAD_POOL_PRIORITY.BITMAP_UNPACK, UnpackFunc, idxary, true);
                 }
                 catch (Exception e)
                 {

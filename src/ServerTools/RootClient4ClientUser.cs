@@ -4,7 +4,7 @@ namespace LansaLin.ServerTools
 {
     sealed class RootClient4ClientUser : BaseClient
     {
-        public RootClient4ClientUser(IPEndPoint ep) : base(ep, 0x7A5F0020)
+        public RootClient4ClientUser(IPEndPoint ep) : base(ep, VersionStr.ROOT_SERVER_VERSION)
         {
         }
 
@@ -35,7 +35,7 @@ namespace LansaLin.ServerTools
             }
 
             PutBuffer req = new PutBuffer();
-            req.Put32(0x7A5F0020);
+            req.Put32(VersionStr.ROOT_SERVER_VERSION);
             req.PutEnum(SERVER_TOOLS_CMD.ROOT_SERVER_USER_LOGIN_4_RENT);
 
             req.PutStr16("0.0.5");

@@ -775,7 +775,7 @@ namespace LansaLin.Sock
 				BeginReceiveBuffer = new byte[RECV_BUFFER_LENGTH];
 
 				// Five-byte header: token byte plus 32-bit payload length.
-				myRecvHeader = new byte[5];
+				myRecvHeader = new byte[SOCKET_CONST.PACKET_HEADER_LENGTH];
 				IsStartReceive = false;
 
 				myRecvBuffers = new MutexList<byte[]>();

@@ -217,12 +217,12 @@ namespace LansaLin.Tests
         public static void Casters(PutBuffer buf, uint teacherKey)
         {
             buf.PutEnum(CHAT_PACKET_CODE.CASTER_INFO);
-            buf.Put16((ushort)16);
-            for (int i = 0; i < 16; i++)
+            buf.Put16(GLOBAL_CONST.MAX_CASTER_COUNT);
+            for (int i = 0; i < GLOBAL_CONST.MAX_CASTER_COUNT; i++)
             {
-                buf.Put32(i == 0 ? teacherKey : uint.MaxValue);
+                buf.Put32(i == GLOBAL_CONST.TEACHER_CASTER_POS ? teacherKey : STOCK_USER_CONST.INVALID_USER_KEY);
                 var flags = new byte[GLOBAL_CONST.CASTER_FLAGS_COUNT];
-                flags[0] = (byte)(i == 0 ? 0x80 : 0);
+                flags[0] = (byte)(i == GLOBAL_CONST.TEACHER_CASTER_POS ? 0x80 : 0);
                 buf.PutRawBytes(flags);
             }
         }
