@@ -52,8 +52,8 @@ namespace LansaLin {
 
 				// 5000 bytes over 250 ms gives 20000 per second. The result is capped at
 				// int.MaxValue.
-				mySendPerSec = (int)Math.Min(int.MaxValue, (myDelta.Send * (long)1000) / TimeSpan);
-				myRecvPerSec = (int)Math.Min(int.MaxValue, (myDelta.Recv * (long)1000) / TimeSpan);
+				mySendPerSec = (int)Math.Min(int.MaxValue, (myDelta.Send * 1000) / TimeSpan);
+				myRecvPerSec = (int)Math.Min(int.MaxValue, (myDelta.Recv * 1000) / TimeSpan);
 
 				myTotalSend = TotalSend;
 				myTotalRecv = TotalRecv;

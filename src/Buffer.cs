@@ -187,7 +187,7 @@ namespace LansaLin {
 				break;
 
 				case ItemType.IT_I64:
-					Utils.PutInt64(ret, offset, (long)item.IntVal);
+					Utils.PutInt64(ret, offset, item.IntVal);
 					offset += 8;
 				break;
 

@@ -60,8 +60,7 @@ namespace LansaLin {
 					// write.
 					myEventQueueThread = new EventQueueThread<string>(_WriteLogCallback, 1, null, MAX_NO_FLUSH_WAIT, "LogWriteThread");
 
-					string VERSION = string.Empty;
-					VERSION = "ANDROID";
+					string VERSION = "ANDROID";
 
 					//IPv4 ADDR
 					string ip = string.Empty;
@@ -350,8 +349,7 @@ namespace LansaLin {
 		private static string				MakeLogFilename(string str, bool AddDateTime) {
 			var ret = ((CUSTOM_LOG_DIR_PREFIX != null) ? CUSTOM_LOG_DIR_PREFIX : LOG_DIR_PREFIX);
 			ret += StringLib.ReplaceRightString(Utils.GetExeName(), ".exe", "", false);
-			string VERSION = string.Empty;
-			VERSION = "ANDROID";
+			string VERSION = "ANDROID";
 			ret += " v" + VERSION;
 			ret += (string.IsNullOrEmpty(str) ? "" : " " + str);
 			// The local time is written with a Korean unit label after each field.
@@ -361,7 +359,7 @@ namespace LansaLin {
 		}
 
 		#region VARIABLES
-		public static LEVEL					LogLevel = (LEVEL)DEFAULT_LOG_LEVEL;
+		public static LEVEL					LogLevel = DEFAULT_LOG_LEVEL;
 
 		private static TextWriter			myWriter = null;
 		private static EventQueueThread<string> myEventQueueThread = null;

@@ -12,12 +12,10 @@ namespace LansaLin
         /// </summary>
         public static NameValueCollection QueryStringToDic(string args)
         {
-            string QueryString = args;
-
-            if (QueryString == string.Empty)
+            if (args == string.Empty)
                 return null;
             NameValueCollection dic = new NameValueCollection();
-            string[] equals = QueryString.Split('&');
+            string[] equals = args.Split('&');
             foreach (string equal in equals)
             {
                 // Splits only on the first '=', so values may contain '='. Pairs without '=' are

@@ -53,7 +53,7 @@ namespace LansaLin {
 			myMin = min;
 			myMax = max;
 			// Uses ulong so the full 0..uint.MaxValue range, 2^32 numbers, fits.
-			myCount = (ulong)myMax - (ulong)myMin + (ulong)1;
+			myCount = (ulong)myMax - myMin + 1;
 
 			myNext = myMin;
 			myExist = new HashSet<uint>();
@@ -161,9 +161,9 @@ namespace LansaLin {
 
 		private uint NEXT_COUNT_4_RESTART {
 			get {
-				uint ret = (uint)(myCount / (ulong)20) + (uint)1;
-				if(ret > (uint)10) {
-					return (uint)10;
+				uint ret = (uint)(myCount / 20) + 1;
+				if(ret > 10) {
+					return 10;
 				}
 				return ret;
 			}
@@ -206,17 +206,17 @@ namespace LansaLin {
 
 				var ts = Time2HumanReadable(myLastTime);
 
-				// The largest value is about 9.9e16, which fits easily in a ulong.
-				ret = ((ulong)ts * (ulong)COUNTER_4_SECOND_LIMIT) + (ulong)myCounter4Second;
+				// The largest value is about 9.9e18, which still fits in a ulong.
+				ret = ts * COUNTER_4_SECOND_LIMIT + myCounter4Second;
 
 				return ret;
 			}
 		}
 
 		private static ulong			Time2HumanReadable(DateTime dt) {
-			return (ulong)(uint)(dt.Year % 100) * HundredPower[6] + (uint)dt.Month * HundredPower[5]
+			return (uint)(dt.Year % 100) * HundredPower[6] + (uint)dt.Month * HundredPower[5]
 				+ (uint)dt.Day * HundredPower[4] + (uint)dt.Hour * HundredPower[3] + (uint)dt.Minute * HundredPower[2]
-				+ (uint)dt.Second * HundredPower[1] + ((uint)dt.Millisecond / (uint)10) * HundredPower[0];
+				+ (uint)dt.Second * HundredPower[1] + ((uint)dt.Millisecond / 10) * HundredPower[0];
 		}
 
 		static readonly ulong[]				HundredPower = new ulong[] { 1, 100, 10000, 1000000, 100000000, 10000000000, 1000000000000 };

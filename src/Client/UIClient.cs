@@ -754,8 +754,7 @@ namespace LansaLin.Client
                             D.Dump(D.LEVEL.ERROR, e);
                         }
                     }
-                    AudioVideoOutStruct rr = new AudioVideoOutStruct(UserKey, Video, Audio);
-                    return rr;
+                    return new AudioVideoOutStruct(UserKey, Video, Audio);
                 }
             }
             catch (Exception e)

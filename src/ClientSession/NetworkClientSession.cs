@@ -230,7 +230,7 @@ namespace LansaLin.ClientSession {
 					}
 
 					// The key count is 16-bit, so at most 65535 keys.
-					int size = (int)buffer.Get16u();
+					int size = buffer.Get16u();
 					userKeys = new uint[size];
 					for(int i = 0; i < size; i++) {
 						userKeys[i] = buffer.Get32u();

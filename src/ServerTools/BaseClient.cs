@@ -84,7 +84,7 @@ namespace LansaLin.ServerTools
             {
                 GetBuffer buf = new GetBuffer(bytes);
                 int version = buf.Get32();
-                SERVER_TOOLS_CMD cmd = (SERVER_TOOLS_CMD)buf.GetEnum<SERVER_TOOLS_CMD>();
+                SERVER_TOOLS_CMD cmd = buf.GetEnum<SERVER_TOOLS_CMD>();
                 if (version != myVersion) { D.Write(D.LEVEL.ERROR, "HOST_MANAGER_VERSION is not valid"); return; }
 
                 try

@@ -785,7 +785,7 @@ namespace LansaLin.Sock
 			protected override void FreeRessources()
 			{
 				SocketHandle.Close();
-				((IDisposable)SocketHandle).Dispose();
+				SocketHandle.Dispose();
 
 				Utils.SafeDispose(ref myRecvBuffers);
 			}

@@ -133,8 +133,8 @@ namespace LansaLin.Tests
                 buf.PutStr16("Sans");
                 buf.PutByte(24);
                 buf.Put32(unchecked((int)0xFF0000FF));
-                buf.Put16((short)26);
-                buf.Put16((short)2);
+                buf.Put16(26);
+                buf.Put16(2);
                 Down(buf, PACKET.WHITEBOARD_CODE.MOUSE_DOWN_ARROW, 2, 50, unchecked((int)0xFF00FF00));
                 Point(buf, PACKET.WHITEBOARD_CODE.MOUSE_MOVE, 50, 50);
             }));

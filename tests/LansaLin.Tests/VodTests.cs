@@ -36,7 +36,7 @@ namespace LansaLin.Tests
             int caster = vod.Add(0, VodFile.VodChat(PACKET.VOD_CHAT_CODE.CASTER_INFO, buf => buf.PutRawBytes(casters.Skip(5 + 2 + 2).Take(2 + 16 * 20).ToArray())));
             vod.Add(100, av(Packets.AudioVideo(TOKEN_ID.VIDEO, 0, (ushort)PACKET.VIDEO_DATA_CODE.JPG, Packets.Jpeg(80, 60, SKColors.Red))));
             vod.Add(150, av(Packets.AudioVideo(TOKEN_ID.AUDIO, 0, (ushort)PACKET.AUDIO_DATA_CODE.WAVE_48000_16_1, new byte[4800])));
-            vod.Add(200, Packets.Screen(buf => { buf.PutEnum(PACKET.SCREEN_CODE.BITMAP_SIZE); buf.Put16((short)32); buf.Put16((short)32); }));
+            vod.Add(200, Packets.Screen(buf => { buf.PutEnum(PACKET.SCREEN_CODE.BITMAP_SIZE); buf.Put16(32); buf.Put16(32); }));
             vod.Add(200, Packets.Screen(buf => { buf.PutEnum(PACKET.SCREEN_CODE.BITMAP_PART_V2); buf.Put16((ushort)0); buf.Put32(Screen.SCREEN_CONST.SC_TYPE_16BIT | Screen.SCREEN_CONST.SC_TYPE_1COLOR); buf.PutRawBytes(new byte[] { 0x1F, 0x00 }); }));
             vod.Add(200, PacketMaker.MakeScreenControlEndBitmapPart());
             vod.Add(400, VodFile.VodChat(PACKET.VOD_CHAT_CODE.CHAT, buf => { buf.Put32(1u); buf.Put64(DateTime.Now.Ticks); buf.PutStr16("hello class"); }));
