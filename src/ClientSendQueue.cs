@@ -11,8 +11,7 @@ namespace LansaLin {
         /// </summary>
         protected override sealed bool _Enabled { get { return true; } }
         public ClientSendQueue() {
-            // All six maps start empty. The packing fields stay in a fixed order, and
-            // LOCK_OBJ_PACK_FUNC guards them.
+            // All six maps start empty.
             myOldData = new Dictionary<int, byte[]>();
             myNewData = new Dictionary<int, byte[]>();
             myEncrypted = new Dictionary<int, byte[]>();

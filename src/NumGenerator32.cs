@@ -60,7 +60,7 @@ namespace LansaLin {
 		}
 
 		/// <summary>
-		/// Restarts just after the largest gap between used numbers. With range 0..9 and used
+		/// Restarts a few numbers past the used number that opens the largest gap. With range 0..9 and used
 		/// {2,3,9}, the list is 2,3,9,12 and the gaps are 0,5,2, so it starts from 3 and then skips
 		/// ahead.
 		/// </summary>

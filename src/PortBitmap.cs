@@ -28,7 +28,7 @@ namespace LansaLin
         }
 
         /// <summary>
-        /// NewBitmap returns null on failure, so this constructor then throws when reading the
+        /// NewBitmap returns null on failure; the object then holds a null bitmap with the given
         /// size.
         /// </summary>
         public PortBitmap(int w, int h, PortPixelFormat ppf)

@@ -55,7 +55,7 @@ namespace LansaLin
         }
 
         /// <summary>
-        /// Never assigned in the code shown, so it stays null.
+        /// Never assigned, so it stays null.
         /// </summary>
         public AVPanel[] myAVPOut;
     }

@@ -9,7 +9,7 @@ namespace LansaLin.Client
     class TicksAudio
     {
         /// <summary>
-        /// Ticks are the packet time used to order playback; Data is the raw audio payload.
+        /// Ticks is the packet time; Data is the decoded audio.
         /// </summary>
         public readonly Int64 Ticks;
         public readonly byte[] Data;
